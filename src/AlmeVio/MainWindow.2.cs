@@ -1,0 +1,24 @@
+using System.IO.Pipes;
+using System.Management;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Web.Script.Serialization;
+using System.Windows.Interop;
+using System.Windows.Markup;
+using System.Xml.XPath;
+using WebSocketSharp;
+
+namespace AlmeVio
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : System.Windows.Window
+    {
+        public const string RPC_INI_SEC_GEN = "General Settings";
+        private HostDetailsMessage objHostDetails;
+        private string SchedulerUid = string.Empty;
+        private string ResourceUid = string.Empty;
+        public AnimationWindow Am;
+    } //class 
+} //namespace
