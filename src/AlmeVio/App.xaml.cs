@@ -12,8 +12,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using WebSocketClient;
-using AlmeVio.Utility;
-using RPCWebSocket;
 using System.ServiceProcess;
 using System.ComponentModel;
 using System.Web;
@@ -1785,7 +1783,7 @@ namespace AlmeVio
         }
         #endregion
 
-        private bool ExecuteURL(string url, ref string result, string postData)
+        internal static bool ExecuteURL(string url, ref string result, string postData)
         {
             bool _isSuccess = true;
             try

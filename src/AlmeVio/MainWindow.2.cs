@@ -15,10 +15,7 @@ namespace AlmeVio
     /// </summary>
     public partial class MainWindow : System.Windows.Window
     {
-        public const string RPC_INI_SEC_GEN = "General Settings";
-        private HostDetailsMessage objHostDetails;
         private string SchedulerUid = string.Empty;
         private string ResourceUid = string.Empty;
-        public AnimationWindow Am;
     } //class 
 } //namespace

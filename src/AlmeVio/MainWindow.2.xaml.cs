@@ -1,4 +1,3 @@
-using Helper;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -206,7 +205,7 @@ namespace AlmeVio
                 {
                     if (this.objHostDetails.flag12 != "")
                     {
-                        Flag12JsonClass objFlag12Json = JsonConvert.DeserializeObject<Flag12JsonClass>(this.objHostDetails.flag12);
+                        Flag12Class objFlag12Json = JsonConvert.DeserializeObject<Flag12Class>(this.objHostDetails.flag12);
                         if (objFlag12Json != null)
                         {
                             if (objFlag12Json.ft == "2")

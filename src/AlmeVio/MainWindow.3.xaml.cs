@@ -1,6 +1,5 @@
 #region using
 
-using GuiPreHandler;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -31,19 +30,6 @@ namespace AlmeVio
     /// </summary>
     public partial class MainWindow : Window
     {
-        string appPath;
-        public const int Windows = 1;
-        public const string PERFORMANCE_DEEPINTEGRATION_WIN_PERFVEIWERVERSION = "1.0.282.0";
-        public const int DEEPINTEGRATION_WINDOWS_VERSIONSUPPORT = 7689;
-        private DispatcherTimer ErrorMsgUpdateTimer = null;
-        public ZaldaRio.HostKeyPopUp hp;
-        private int WaitTime;
-        public System.Timers.Timer CodecEngineResponseWaitTimer = null;
-        public List<CodeEngineConnectionDetails> PerformanceViewerSessionDetailsList = null;
-        private AuthenticationCredentials hostAuthenticationCredentials;
-        private ZaldaRio.RPCWebSocketClientCodec objRPCWebSocketClientCodec;
-        private int ViewerSideWebscoketDisconnectRetryCount = 0;
-        private HostDetailsMessage objHostDetails;
         private string WaitTimeErrorMsg;
         private int ViewerSideRetrySleep = 1000;
         public AnimationWindow Am;
@@ -629,8 +615,8 @@ namespace AlmeVio
         {
             try
             {
-                ZaldaRio.UserComputerSettingsJson _UserComputerSettings;
-                _UserComputerSettings = JsonConvert.DeserializeObject<ZaldaRio.UserComputerSettingsJson>(receviedData);
+                userComputerSettingsJson _UserComputerSettings;
+                _UserComputerSettings = JsonConvert.DeserializeObject<userComputerSettingsJson>(receviedData);
 
                 //Only web portal setting will change,since No hiding tray and system Sleep update message handled in Performance.
                 App.userComputerSettingsPerf.remote_print = _UserComputerSettings.remote_print;

@@ -1,5 +1,6 @@
 using CalvaBexAppLauncher;
 using ZaldaRio;
+using VersionInfo = System.Version;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Concurrent;

@@ -17,15 +17,6 @@ namespace AlmeVio
 {
     public partial class MainWindow
     {
-        public const int Windows = 0x1;
-        public const int DEEPINTEGRATION_WINDOWS_VERSIONSUPPORT = 7689;
-
-        public Process CodecProcess;
-        public System.Timers.Timer CodecEngineResponseWaitTimer;
-        public bool IsDeepIntPerfConnectionSuccess = false;
-        public List<CodeEngineConnectionDetails> PerformanceViewerSessionDetailsList = new List<CodeEngineConnectionDetails>();
-        private uint PerformanceHardWareStatus = 0;
-        private ResourceSchedulerGroup ResourceSchedulerGroupItem;
 
         private void ParsePerformanceHostRequestPermissionNeeded(string json)
         {
@@ -192,10 +183,11 @@ namespace AlmeVio
                 Log.WriteErrorLog("Started listening pipe connection from CodecEngine : " + pipeName);
 
                 NamedPipeServerStream pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
-                UpdateCodeEnginePipeDetails(pipeServer);
 
                 pipeServer.WaitForConnection();
                 Log.WriteErrorLog("Pipe Connection with CodecEngine Accepted: " + pipeName);
+                UpdateCodeEnginePipeDetails(pipeServer);
+                App.pipeClient.Pipe = pipeServer;
                 using (var reader = new StreamReader(pipeServer))
                 {
                     while (IsCodecEngineConnected(hostMachineID) && pipeServer?.IsConnected == true)

@@ -15,12 +15,10 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static ZaldaRio.RPCCommon;
 using Newtonsoft.Json.Serialization;
 using System.Reflection;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using static ZaldaRio.Common;
 using System.Management;
 using System.Web;
 using ZaldaRio.Properties;
@@ -802,15 +800,15 @@ namespace AlmeVio
             bool IsCredExists = false;
             try
             {
-                string UserNameKeyFormat = App.HostDescription + "OSUser";
-                string PasswordKeyFormat = App.HostDescription + "OSPass";
+                string UserNameKeyFormat = App.HostDescription.ToLower() + "osuser";
+                string PasswordKeyFormat = App.HostDescription.ToLower() + "ospass";
                 string perKey = string.Empty; string username = string.Empty; string pass = string.Empty;
                 Dictionary<string, string> dicStoreKeysValuesFromXML = new Dictionary<string, string>();
                 ZaldaRio.ReadWriteHostDetails.ReadHostDescriptionsXML(out dicStoreKeysValuesFromXML);
                 //checking host description contains in xml or not
                 if (dicStoreKeysValuesFromXML != null && dicStoreKeysValuesFromXML.Count > 0)
                 {
-                    dicStoreKeysValuesFromXML.TryGetValue(App.HostDescription, out perKey);
+                    dicStoreKeysValuesFromXML.TryGetValue(App.HostDescription.ToLower(), out perKey);
                     if (!string.IsNullOrEmpty(perKey))
                     {
                         personalKey = perKey; IsCredExists = true;

@@ -56,7 +56,7 @@ namespace AlmeVio
             }
         }
 
-        private void ParseWebsocketForHostLoggedInState(string outstring)
+        internal void ParseWebsocketForHostLoggedInState(string outstring)
         {
             try
             {

@@ -638,7 +638,7 @@ namespace AlmeVio
                     Log.WriteErrorLog(" Installation Completed - before launching JALVERA");
                     IniFile AppLauncherTimeStamp = new IniFile("Path.INI");
 
-                    AppLauncherTimeStamp = new IniFile("JALVERASettings.ini");
+                    AppLauncherTimeStamp = new IniFile("RPCSettings.ini");
                     if (!String.IsNullOrEmpty(App.FirstBestproxy))
                     {
                         AppLauncherTimeStamp.Write("WebLauncherFirstBestProxy", App.FirstBestproxy, "JALVERAAppLauncher");
@@ -653,7 +653,7 @@ namespace AlmeVio
                         {
                             try
                             {
-                                string[] allPropNames = Array.ConvertAll(Process.GetProcessesByName("JALVERACoreViewer"), p => p.MainWindowTitle);
+                                string[] allPropNames = Array.ConvertAll(Process.GetProcessesByName("RPCCoreViewer"), p => p.MainWindowTitle);
                             
                                 foreach (var propname in allPropNames)
                                 {
@@ -665,7 +665,7 @@ namespace AlmeVio
                                             Application.Current.Dispatcher.Invoke(new Action(delegate
                                             {
                                                 Am.Hide();
-                                                CalvaBexAppLauncher.JALVERAMessageBox msg = new CalvaBexAppLauncher.JALVERAMessageBox(this, true, MessageBoxOperationType.None);
+                                                CalvaBexAppLauncher.RPCMessageBox msg = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.None);
                                                 msg.txtMessage.Text = ZaldaRio.Properties.strings.Strings_ConnAlreadyRun;
                                                 msg.ShowDialog();
                                                 return;
@@ -687,7 +687,7 @@ namespace AlmeVio
                             if (App._Flag5 != null && App._Flag5 == "10")
                             {
                                 Am.Hide();
-                                CalvaBexAppLauncher.JALVERAMessageBox msg = new CalvaBexAppLauncher.JALVERAMessageBox(this, true, MessageBoxOperationType.None);
+                                CalvaBexAppLauncher.RPCMessageBox msg = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.None);
                                 msg.Width = 320;
                                 msg.Height = 160;
                                 msg.txtMessage.Width = 290;
@@ -695,7 +695,7 @@ namespace AlmeVio
                                 msg.ShowDialog();
                                 return;
                             }
-                            LauchJALVERACoreViewer(App.strCmdLine);
+                            LauchRPCCoreViewer(App.strCmdLine);
                         }
                         ));
                     }
@@ -825,12 +825,12 @@ namespace AlmeVio
                             Object oo = hk.GetValue("InstallPath");
                             if (oo != null)
                             {
-                                App.JALVERAInstallationPath = oo.ToString() + @"\";
+                                App.RPCInstallationPath = oo.ToString() + @"\";
                             }
                             if (oo != null)
                             {
 
-                                Log.WriteErrorLog("Application is installed path [" + App.JALVERAInstallationPath + "]");
+                                Log.WriteErrorLog("Application is installed path [" + App.RPCInstallationPath + "]");
                                 retvalue = true;
                             }
                             else
@@ -849,11 +849,11 @@ namespace AlmeVio
                                 Object oo = hk.GetValue("InstallPath");
                                 if (oo != null)
                                 {
-                                    App.JALVERAInstallationPath = oo.ToString() + @"\";
+                                    App.RPCInstallationPath = oo.ToString() + @"\";
                                 }
                                 if (oo != null)
                                 {
-                                    Log.WriteErrorLog("Application is installed path [" + App.JALVERAInstallationPath + "]");
+                                    Log.WriteErrorLog("Application is installed path [" + App.RPCInstallationPath + "]");
                                     retvalue = true;
                                 }
                                 else
@@ -877,12 +877,12 @@ namespace AlmeVio
                             Object oo = hk.GetValue("InstallPath");
                             if (oo != null)
                             {
-                                App.JALVERAInstallationPath = oo.ToString() + @"\";
+                                App.RPCInstallationPath = oo.ToString() + @"\";
                             }
                             if (oo != null)
                             {
 
-                                Log.WriteErrorLog("Application is installed path [" + App.JALVERAInstallationPath + "]");
+                                Log.WriteErrorLog("Application is installed path [" + App.RPCInstallationPath + "]");
                                 retvalue = true;
                             }
                             else
@@ -902,11 +902,11 @@ namespace AlmeVio
                                 oo = hk.GetValue("InstallPath");
                                 if (oo != null)
                                 {
-                                    App.JALVERAInstallationPath = oo.ToString() + @"\";
+                                    App.RPCInstallationPath = oo.ToString() + @"\";
                                 }
                                 if (oo != null)
                                 {
-                                    Log.WriteErrorLog("Application is installed path [" + App.JALVERAInstallationPath + "]");
+                                    Log.WriteErrorLog("Application is installed path [" + App.RPCInstallationPath + "]");
                                     retvalue = true;
                                 }
                                 else
@@ -930,7 +930,7 @@ namespace AlmeVio
         {
             try
             {
-                IniFile myIni=new IniFile("JALVERASettings.ini");
+                IniFile myIni=new IniFile("RPCSettings.ini");
                 if (!String.IsNullOrEmpty(App.CmdLineArgs.flag12))
                 {
                     App.CmdLineArgs.flag12 = Base64Decode(App.CmdLineArgs.flag12);

@@ -60,7 +60,7 @@ namespace WebSocketClient
         }
         private void ws_OnMessage(object sender, MessageEventArgs e)
         {
-            if (e.Type == Opcode.Binary)
+            if (e.IsBinary)
             {
                 lock (_handle)
                 {
@@ -76,7 +76,7 @@ namespace WebSocketClient
                     }
                 }
             }
-            else if (e.Type == Opcode.Text)
+            else if (e.IsText)
             {
                 if (e.Data.Contains("\"success_code\":\"202\""))
                 {
@@ -102,7 +102,7 @@ namespace WebSocketClient
                     }
                 }
             }
-            else if (e.Type == Opcode.Ping)
+            else if (e.IsPing)
             {
                 isPingRevd = true;
             }

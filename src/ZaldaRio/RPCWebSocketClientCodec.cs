@@ -65,7 +65,7 @@ namespace ZaldaRio
         }
         private void ws_OnMessage(object sender, MessageEventArgs e)
         {
-            if (e.Type == Opcode.Binary)
+            if (e.IsBinary)
             {
                 lock (_handle)
                 {
@@ -79,7 +79,7 @@ namespace ZaldaRio
                 }
             }
             else
-            if (e.Type == Opcode.Text)
+            if (e.IsText)
             {
                 if (e.Data.Contains("\"success_code\":\"202\""))
                 {
@@ -105,7 +105,7 @@ namespace ZaldaRio
                     }
             }
             else
-            if (e.Type == Opcode.Ping)
+            if (e.IsPing)
             {
                 isPingRevd = true;
             }
