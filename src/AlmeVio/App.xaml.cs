@@ -987,6 +987,7 @@ namespace AlmeVio
                     if (resultDetails != "")
                     {
                         string[] CmdLineArray = resultDetails.Split(',');
+                        CmdLineArgs = CommandLineArgToJsonObject(CmdLineArray);
                         PrepareCmdArgs(CmdLineArray);
                     }
                 }
@@ -1517,7 +1518,7 @@ namespace AlmeVio
                             }
                             byte[] CustomerId = System.Text.Encoding.UTF8.GetBytes("0000");
 
-                            IniFile myIni = new IniFile("Path.INI");
+                            IniFile myIni = new IniFile("RPCSettings.ini");
                             ViewerToken = viewerToken[1];
                             MachineId = macid[1];
                             username = userTopicId[1];

@@ -127,7 +127,7 @@ namespace AlmeVio
                 string respData = string.Empty;
                 using (HttpWebResponse webResponse = (HttpWebResponse)new_HttpWebRequest.GetResponse())
                 {
-                    if (webResponse != null || webResponse.StatusCode == HttpStatusCode.OK)
+                    if (webResponse != null && webResponse.StatusCode == HttpStatusCode.OK)
                     {
                         respData = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
                         if (!string.IsNullOrEmpty(respData))

@@ -429,8 +429,7 @@ namespace AlmeVio
                     {
                         try
                         {
-                            NewWhiteBoardPopupDict[hostDesc].SendWhiteBoardCloseMessage();
-                            NewWhiteBoardPopupDict[hostDesc].Close();
+                            WhiteBoardToolBarPopupDict[hostDesc].Close();
                         }
                         catch (Exception ex)
                         {

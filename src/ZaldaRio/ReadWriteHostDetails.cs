@@ -791,7 +791,7 @@ namespace ZaldaRio
                     }
                 }
                 //Convert the byte array back into a string.
-                decryptHostkey = Encoding.ASCII.GetString(fromEncrypt, 0, fromEncrypt.Length).TrimEnd('\0');
+                decryptHostkey = Encoding.UTF8.GetString(fromEncrypt, 0, fromEncrypt.Length).TrimEnd('\0');
             }
             catch (Exception ex)
             {
@@ -980,7 +980,7 @@ namespace ZaldaRio
                                 {
                                     if (!string.IsNullOrEmpty(hostWinUserFinal))
                                     {
-                                        adminUser = hostWinUserFinal + @"\\" + AesHostKeyDecrypt(hostWinUser);
+                                        adminUser = hostWinUserFinal + @"\" + AesHostKeyDecrypt(hostWinUser);
                                     }
                                     else
                                     {
