@@ -303,7 +303,7 @@ namespace AlmeVio
         {
             try
             {
-                IntPtr hWnd = IntPtr.Zero;
+                IntPtr hWnd = isPerformanceHost ? objMainWindow.GetPerformanceCoreViewerRunningHandle(sHostDesc) : objMainWindow.GetClassicCoreViewerRunningHandle(sHostDesc);
 
                 Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
                 dlg.Filter = "PNG Image|*.png|JPeg Image|*.jpg|Bitmap Image|*.bmp|Gif Image|*.gif";
