@@ -290,6 +290,7 @@ namespace AlmeVio
                     {
                         Log.WriteErrorLog("Classic Whiteboard Launched from codec Engine");
                         SendWhiteBoardStartMessageToRPCHost();
+                        StartConnectionTimer(ResponseFromHostMessageTo.WhiteBoard, objHostDetails.macId, 15000);
                         break;
                     }
                 case CodeEngineConnectionProgressStatus.ShowSessionStartNotification:

@@ -204,7 +204,8 @@ namespace AlmeVio
                 {
                     case CoreViewerPipeMsg.LaunchClassicChat:
                         Log.WriteErrorLog("LaunchClassicChat Started.");
-                        SendChatMessageToHostAndLaunchChat();
+                        SendChatStartMessageToRPCHost();
+                        StartConnectionTimer(ResponseFromHostMessageTo.Chat, objHostDetails.macId, 15000);
                         break;
 
                     case CoreViewerPipeMsg.ShowWhiteBoardPopup:
