@@ -7,7 +7,7 @@ namespace AlmeVio
 {
     /// <summary>
     /// Reads and writes an INI file. Path.INI lies beside the program; its [Path] path names the
-    /// folder of every other INI file, which callers read into App.ProgramDataPath first.
+    /// folder of every other INI file, read into App.ProgramDataPath where no caller has set it yet.
     /// </summary>
     public class IniFile
     {
@@ -21,7 +21,10 @@ namespace AlmeVio
 
         public IniFile(string fileName)
         {
-            string folder = fileName.Equals("Path.INI", StringComparison.OrdinalIgnoreCase) ? AppDomain.CurrentDomain.BaseDirectory : App.ProgramDataPath;
+            bool isPathIni = fileName.Equals("Path.INI", StringComparison.OrdinalIgnoreCase);
+            if (!isPathIni && string.IsNullOrEmpty(App.ProgramDataPath))
+                App.ProgramDataPath = new IniFile("Path.INI").Read("path", "Path");
+            string folder = isPathIni ? AppDomain.CurrentDomain.BaseDirectory : App.ProgramDataPath;
             FilePath = Path.Combine(folder ?? string.Empty, fileName);
         }
 
