@@ -53,7 +53,6 @@ namespace AlmeVio
             Am = new AnimationWindow { objWindow = this };
             IsConnectToCoreViewerPipe = CheckForConnectToCoreViewerPipe();
             CreatePerformanceViewerSettingsJsonFile();
-            PopulatePerformanceViewerJson();
             SyncJsonAndXmlCredentials();
             Am.Show();
 
@@ -88,7 +87,7 @@ namespace AlmeVio
                 proxy = Base64Decode(args.proxy),
                 viewerAccessToken = args.viewerAccessToken,
                 webLoginUser = args.webLoginUser,
-                flag12 = args.flag12
+                flag12 = Base64Decode(args.flag12)
             };
         }
 
@@ -166,7 +165,7 @@ namespace AlmeVio
             {
                 TimeSpan time = TimeSpan.Parse(schedulerTime, CultureInfo.InvariantCulture);
                 TimeSpan offset = string.IsNullOrEmpty(userOffset) ? TimeSpan.Zero : TimeSpan.Parse(userOffset.TrimStart('+'), CultureInfo.InvariantCulture);
-                DateTimeOffset userTime = new DateTimeOffset(DateTime.Today.Add(time), offset);
+                DateTimeOffset userTime = new DateTimeOffset(DateTime.SpecifyKind(DateTime.Today.Add(time), DateTimeKind.Unspecified), offset);
                 DateTimeOffset localTime = TimeZoneInfo.ConvertTime(userTime, localTimeZone ?? TimeZoneInfo.Local);
                 return localTime.ToString(schedulerTime.Length > 5 ? "HH:mm:ss" : "HH:mm", CultureInfo.InvariantCulture);
             }

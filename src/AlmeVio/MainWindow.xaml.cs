@@ -626,6 +626,7 @@ namespace AlmeVio
                     App.hostfeatures.enableBlockInput = true;
                     App.hostfeatures.enableBHS = true;
                 }
+                PopulatePerformanceViewerJson();
 
 
                 Thread lConnectToPerformanceThread = new Thread(() =>

@@ -1,4 +1,5 @@
 using AlmeVio;
+using System;
 using System.Windows;
 using ZaldaRio.Properties;
 
@@ -6,7 +7,7 @@ namespace ZaldaRio
 {
     /// <summary>
     /// Asks for the host's personal key ("1"), its Windows login ("0") or both ("2"); OK stores
-    /// them for the host when Remember Me is ticked, Cancel leaves DialogResult false.
+    /// them for the host when Remember Me is ticked; leaving it without OK (Cancel or the close box) ends the launcher.
     /// </summary>
     public partial class HostKeyPopUp : Window
     {
@@ -65,6 +66,16 @@ namespace ZaldaRio
             new IniFile("RPCSettings.ini").Write("RMValue", remember, hostDesc);
 
             DialogResult = true;
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            if (DialogResult != true)
+            {
+                Log.WriteErrorLog("HostKeyPopUp closed without OK, exit");
+                Environment.Exit(0);
+            }
         }
     }
 }
