@@ -119,9 +119,9 @@ namespace AlmeVio
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                Log.WriteErrorLog("E @ PerformanceConnection Cancel : " + ex.ToString());
             }
 
             try
@@ -184,19 +184,19 @@ namespace AlmeVio
                 string brokerServer = Base64Decode(App.BrokerServer);
                 if ((App.username).Equals(App.OwnerTopicId) || string.IsNullOrEmpty(App.OwnerTopicId))
                 {
-                    socketUrl = "wss://" + brokerServer + "/proxy/remotehosts?username=" + Base64Decode(App.username) + "&machine_id=" + App.GetMACAddress("") + "&action=connect&token=" + App.ViewerToken;
+                    socketUrl = "wss://" + brokerServer + "/proxy/remotehosts?username=" + System.Web.HttpUtility.UrlEncode(Base64Decode(App.username)) + "&machine_id=" + App.GetMACAddress("") + "&action=connect&token=" + System.Web.HttpUtility.UrlEncode(App.ViewerToken);
                 }
                 else
                 {
-                    socketUrl = "wss://" + brokerServer + "/proxy/remotehosts?username=" + Base64Decode(App.OwnerTopicId) + "&machine_id=" + App.GetMACAddress("") + "&action=connect&token_owner=" + Base64Decode(App.username) + "&action=connect&token=" + App.ViewerToken;
+                    socketUrl = "wss://" + brokerServer + "/proxy/remotehosts?username=" + System.Web.HttpUtility.UrlEncode(Base64Decode(App.OwnerTopicId)) + "&machine_id=" + App.GetMACAddress("") + "&action=connect&token_owner=" + System.Web.HttpUtility.UrlEncode(Base64Decode(App.username)) + "&action=connect&token=" + System.Web.HttpUtility.UrlEncode(App.ViewerToken);
                 }
                 WebSocketClient.RPCWebSocketClient broadcast = new WebSocketClient.RPCWebSocketClient(socketUrl, proxyConnectionString, username, password);
 
-                strLaunchParams = "{\"message_type\":\"MESSAGE_TO\",\"to_machine_id\":\"{3}\",\"to_username\":\"{2}\",message_details:{\"type\":\"EndInsession\",\"hostdesc\":\"{0}\",\"computerName\":\"{1}\"}}";
-                strLaunchParams = strLaunchParams.Replace("{2}", Base64Decode(App.username));
-                strLaunchParams = strLaunchParams.Replace("{3}", Base64Decode(App.MachineId));
-                strLaunchParams = strLaunchParams.Replace("{0}", App.HostDescription);
-                strLaunchParams = strLaunchParams.Replace("{1}", Environment.MachineName);
+                strLaunchParams = "{\"message_type\":\"MESSAGE_TO\",\"to_machine_id\":\"{3}\",\"to_username\":\"{2}\",\"message_details\":{\"type\":\"EndInsession\",\"hostdesc\":\"{0}\",\"computerName\":\"{1}\"}}";
+                strLaunchParams = strLaunchParams.Replace("{2}", MainWindow.JsonEscape(Base64Decode(App.username)));
+                strLaunchParams = strLaunchParams.Replace("{3}", MainWindow.JsonEscape(Base64Decode(App.MachineId)));
+                strLaunchParams = strLaunchParams.Replace("{0}", MainWindow.JsonEscape(App.HostDescription));
+                strLaunchParams = strLaunchParams.Replace("{1}", MainWindow.JsonEscape(Environment.MachineName));
                 Log.WriteErrorLog("Broadcast message " + strLaunchParams);
                 broadcast.SendData(strLaunchParams);
             }

@@ -300,7 +300,7 @@ namespace AlmeVio
         /// </summary>
         public bool RemovePDFScribePrinterDriver()
         {
-            NativeMethods.DeletePrinterDriverEx(null, ENVIRONMENT_64, DRIVERNAME, 1u, 3u);
+            NativeMethods.DeletePrinterDriverEx(null, ENVIRONMENT_86, DRIVERNAME, 1u, 3u);
             return NativeMethods.DeletePrinterDriverEx(null, ENVIRONMENT_64, DRIVERNAME, 1u, 3u);
         }
 
@@ -435,7 +435,7 @@ namespace AlmeVio
                 modifyRegistry.Write(@"", appPath, RegKey, AppLauncherProtocol + "\\" + "DefaultIcon");
                 modifyRegistry.Write(@"", "", RegKey, AppLauncherProtocol + "\\" + "Shell");
                 modifyRegistry.Write(@"", "", RegKey, AppLauncherProtocol + "\\" + "Shell" + "\\" + "Open");
-                modifyRegistry.Write(@"", appPath + " " + "%1", RegKey, AppLauncherProtocol + "\\" + "Shell" + "\\" + "Open" + "\\" + @"command");
+                modifyRegistry.Write(@"", "\"" + appPath + "\" \"%1\"", RegKey, AppLauncherProtocol + "\\" + "Shell" + "\\" + "Open" + "\\" + @"command");
             }
             catch (Exception ex)
             {
@@ -1067,6 +1067,7 @@ namespace AlmeVio
                 }
                 catch (Exception ex)
                 {
+                    Log.WriteErrorLog("E @ CommandLineArgToJsonObject Deserialize : " + ex.Message);
                 }
             }
             catch (Exception ex)
@@ -1809,13 +1810,15 @@ namespace AlmeVio
 
                 if (objResponse != null && (objResponse.StatusCode == HttpStatusCode.OK))
                 {
-                    StreamReader objSReader = new StreamReader(objResponse.GetResponseStream());
-                    result = objSReader.ReadToEnd();
-                    objResponse.Close();
-                    objSReader.Close();
+                    using (objResponse)
+                    using (StreamReader objSReader = new StreamReader(objResponse.GetResponseStream()))
+                    {
+                        result = objSReader.ReadToEnd();
+                    }
                 }
                 else
                 {
+                    objResponse?.Close();
                     result = "NO INTERNET";
                     _isSuccess = false;
                     Log.WriteErrorLog("Not able to download -- No internet");

@@ -23,6 +23,7 @@ namespace AlmeVio
         public const uint FILE_FLAG_OVERLAPPED = (0x40000000);
         public const uint GENERIC_WRITE = (0x40000000);
         public const int BUFFER_SIZE = 100000;
+        public const int ERROR_PIPE_CONNECTED = 535;
 
         public string PipeName;
         private Thread ListenForClientsThread;
@@ -90,10 +91,11 @@ namespace AlmeVio
 
                     //Wait for the client to connect to the create Named Pipe
 
-                    if (ConnectNamedPipe(clientHandle, IntPtr.Zero) == 0)
+                    if (ConnectNamedPipe(clientHandle, IntPtr.Zero) == 0 && Marshal.GetLastWin32Error() != ERROR_PIPE_CONNECTED)
                     {
                         Log.WriteErrorLog("CoreViewerPipeServer : Could not connect client");
-                        return;
+                        clientHandle.Close();
+                        continue;
                     }
 
                     //Pipe Connected Start Accepting Message
@@ -164,6 +166,7 @@ namespace AlmeVio
                 {
                     ConnectedCoreViewerClients.Remove(coreviewerClient);
                 }
+                coreviewerClient.stream.Close();
             }
             catch (Exception ex)
             {
@@ -327,8 +330,9 @@ namespace AlmeVio
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Log.WriteErrorLog("E @ PKencryptDecryptV2 : " + ex.Message);
             }
             return result;
         }
@@ -378,7 +382,8 @@ namespace AlmeVio
                     {
                         lock (_lockSingletonObject)
                         {
-                            instance = new PerformanceCodecJson();
+                            if (instance == null)
+                                instance = new PerformanceCodecJson();
                         }
                     }
                     return instance;
@@ -442,17 +447,18 @@ namespace AlmeVio
             }
             catch (IOException ie)
             {
+                Log.WriteErrorLog("Performance Codec - CreateJsonPerformanceSettingFiles not written : " + ie.Message);
             }
             catch (Exception ex)
             {
                 if (writeLogCount == 0)
                 {
                     Log.WriteErrorLog("Performance Codec - CreateJsonPerformanceSettingFiles retries");
-                    writeLogCount += 1;
-                    if (writeLogCount == 10)
-                    {
-                        writeLogCount = 0;
-                    }
+                }
+                writeLogCount += 1;
+                if (writeLogCount == 10)
+                {
+                    writeLogCount = 0;
                 }
             }
             try
@@ -483,6 +489,10 @@ namespace AlmeVio
                                 reader.Close();
                             }
                         }
+                    }
+                    catch (IOException)
+                    {
+                        return false;
                     }
                     catch (Exception ex)
                     {

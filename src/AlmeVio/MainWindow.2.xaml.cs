@@ -445,7 +445,7 @@ namespace AlmeVio
                 }
                 else
                 {
-                    isLANConnection = this.IsFTConnectionTypeLAN(hostPublicIP, hostLocalIP, machineOS);
+                    isLANConnection = this.IsFTConnectionTypeLAN(hostPublicIP, this.objHostDetails.hostIp, machineOS);
                 }
 
                 cmdLine = GetFTCommandLineParameters(false, true, hostMachineID, hostMachinename, machineOS, hostVersion, VersionNumber, proxyTopic, "", "", "", hostPublicIP, hostLocalIP, viewerAccessToken, hostBrokerServer, isLANConnection);
@@ -456,7 +456,7 @@ namespace AlmeVio
                     this.SendMessageToHost(isLANConnection);
                 }
 
-                Log.WriteErrorLog("fileTransferCmdLineArgs: " + cmdLine);
+                Log.WriteErrorLog("fileTransferCmdLineArgs built for " + hostMachineID);
 
                 LaunchFileTransfer(cmdLine, this.objHostDetails.macId);
 
@@ -803,15 +803,16 @@ namespace AlmeVio
             {
                 IPEndPoint local = new IPEndPoint(0, 0);
 
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
-
-                if (socket != null)
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
                 {
-                    socket.Bind(local);
-                    IPEndPoint remote = new IPEndPoint(IPAddress.Parse(hostIP), 5960);
-                    socket.SendTo(arrayToSend, remote);
-                    Log.WriteErrorLog("Lan Struct Sent To Host Service : " + hostIP);
-                    return true;
+                    if (socket != null)
+                    {
+                        socket.Bind(local);
+                        IPEndPoint remote = new IPEndPoint(IPAddress.Parse(hostIP), 5960);
+                        socket.SendTo(arrayToSend, remote);
+                        Log.WriteErrorLog("Lan Struct Sent To Host Service : " + hostIP);
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)

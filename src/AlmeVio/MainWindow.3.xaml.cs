@@ -194,7 +194,7 @@ namespace AlmeVio
             try
             {
                 string commandLine = ExtractCommandLineFromWin32(process);
-                Log.WriteErrorLog("existing FT cmdline "+commandLine);
+                Log.WriteErrorLog("existing FT cmdline read, pid " + process.Id);
                 if (!string.IsNullOrEmpty(commandLine))
                 {
                     string location = System.Reflection.Assembly.GetExecutingAssembly().Location.ToString();
@@ -285,8 +285,14 @@ namespace AlmeVio
                         | ErrorModes.SEM_FAILCRITICALERRORS
                         | ErrorModes.SEM_NOOPENFILEERRORBOX);
                     p.Start();
-                    p.WaitForExit(5000);
-                    pout = p.ExitCode.ToString();
+                    if (p.WaitForExit(5000))
+                    {
+                        pout = p.ExitCode.ToString();
+                    }
+                    else
+                    {
+                        p.Kill();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -324,7 +330,7 @@ namespace AlmeVio
                 string token = App.CmdLineArgs.viewerAccessToken;
                 string brokerIP = objHostDetails.brokerServer;
                 string machineID = GetMACAddress("") + "_" + Base64Decode(App.MachineId);
-                string strURL = $"wss://{brokerIP}/proxy/remotehosts?username={userName}&action=connect&token={token}&machine_id={machineID}_cd";
+                string strURL = $"wss://{brokerIP}/proxy/remotehosts?username={System.Web.HttpUtility.UrlEncode(userName)}&action=connect&token={System.Web.HttpUtility.UrlEncode(token)}&machine_id={machineID}_cd";
                 string ca_cert_path = string.Empty;
                 string client_cert_path = string.Empty;
                 string client_key_path = string.Empty;
@@ -641,7 +647,7 @@ namespace AlmeVio
             string sEnabSysAuth = App.userComputerSettingsPerf.sys_auth == "1" ? "1" : "0";
             bool bAdvFTUpdate = App.userComputerSettingsPerf.file_transfer == "0" ? false : true;
             //Find corresponding machine id session,only if there exist apply changes, shows user web settings are affected only in latest codeengine connection.
-            CodeEngineConnectionDetails objCodeEngineConnectionToFind = PerformanceViewerSessionDetailsList?.FirstOrDefault(x => x.MachineID == objHostDetails.macId);
+            CodeEngineConnectionDetails objCodeEngineConnectionToFind = GetCodeEngineConnectionDetailsFromList(objHostDetails.macId);
             if (objCodeEngineConnectionToFind  != null)
             {
                 int iFileTransferPrivilege = GetEnableFileTransferModeValue(objCodeEngineConnectionToFind.PolicyUniqueId, objCodeEngineConnectionToFind.EnableFT, bAdvFTUpdate);

@@ -212,7 +212,7 @@ namespace AlmeVio
 
                 string strIPValue = INI.Read("IP", RPC_INI_SEC_GEN);
 
-                if (string.IsNullOrEmpty(strIPValue))
+                if (string.IsNullOrEmpty(strIPValue) || strIPValue == "1.1.1.1")
                 {
                     string strCmdOutput = GetPublicIP();
 
@@ -1030,7 +1030,7 @@ namespace AlmeVio
                         dbHandle_IniFile.Write("scheduled_start_time", rsGroupItem.scheduled_start_time_local, HOST_MACHINEID);
                         dbHandle_IniFile.Write("scheduled_end_time", rsGroupItem.scheduled_end_time_local, HOST_MACHINEID);
                         dbHandle_IniFile.Write("session_disconnect_on_schedule_end", "1", HOST_MACHINEID);
-                        dbHandle_IniFile.Write("notify_user_before_session_end_minutes", rsGroupItem.scheduler_settings.notify_user_before_session_end_minutes.ToString(), HOST_MACHINEID);
+                        dbHandle_IniFile.Write("notify_user_before_session_end_minutes", rsGroupItem.scheduler_settings?.notify_user_before_session_end_minutes.ToString() ?? "0", HOST_MACHINEID);
 
                         Log.WriteErrorLog("CoreViewer Launch Resource : " + HOST_MACHINEID + " - " + ResourceUid + ", " + SchedulerUid + ", " + resourceSettings);
                         Log.WriteErrorLog("CoreViewer Launch Scheduler : " + HOST_MACHINEID + " - " + ResourceUid + ", " + SchedulerUid + ", " + schedulerSettings);

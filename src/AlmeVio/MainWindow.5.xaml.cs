@@ -51,7 +51,7 @@ namespace AlmeVio
                         }
                         catch (Exception ex)
                         {
-
+                            Log.WriteErrorLog("E @ GetUserTypeJson result : " + ex.Message);
                         }
                         if (value != null)
                         {
@@ -66,7 +66,7 @@ namespace AlmeVio
                                     }
                                     catch (Exception ex)
                                     {
-
+                                        Log.WriteErrorLog("E @ GetUserTypeJson user_type_info : " + ex.Message);
                                     }
                                     if (newUserJson != null)
                                     {
@@ -541,11 +541,12 @@ namespace AlmeVio
 
                 EventWaitHandle WaitForAppLauncherClose = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\WaitForAppLauncherClose" + HostDescription, out result, sec);
                 Log.WriteErrorLog("WaitForAppLauncherClose Wait Event Created value " + result);
-                WaitForAppLauncherClose.WaitOne(180000);
-                Log.WriteErrorLog("Got event from CoreViewer WaitForAppLauncherClose closing " + HostDescription);
+                bool isCloseSignalled = WaitForAppLauncherClose.WaitOne(180000);
+                WaitForAppLauncherClose.Close();
+                Log.WriteErrorLog("Got event from CoreViewer WaitForAppLauncherClose closing " + HostDescription + ", signalled " + isCloseSignalled);
                 string CloseValuecheck = ini.Read("Applauncher_ErrorMessage", HostDescription);
                 Log.WriteErrorLog("Applauncher_ErrorMessage Value from INI : " + CloseValuecheck.ToString());
-                if (Utilities.ContainsWithIgnoreCase(CloseValuecheck, "Success", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(CloseValuecheck))
+                if (Utilities.ContainsWithIgnoreCase(CloseValuecheck, "Success", StringComparison.OrdinalIgnoreCase) || (isCloseSignalled && string.IsNullOrWhiteSpace(CloseValuecheck)))
                 {
                     isClassicConnectionSuccess = true;
                 }
@@ -584,6 +585,7 @@ namespace AlmeVio
                 LauchRPCCoreViewer("H265");
                 EventWaitHandle H265WaitForAppLauncherClose = new EventWaitHandle(false, EventResetMode.ManualReset, "Global\\H265CheckCompleted");
                 H265WaitForAppLauncherClose.WaitOne(2000);
+                H265WaitForAppLauncherClose.Close();
                 Log.WriteErrorLog($"Recevied event from coreviewer H265 CheckCompleted");
             }
             catch (Exception ex)
@@ -796,7 +798,7 @@ namespace AlmeVio
 
                 if (!string.IsNullOrEmpty(HostDescription))
                 {
-                    double seconds = Convert.ToDouble((secs).ToString());
+                    double seconds = hr * 3600 + min * 60 + sec;
                     DateTime presDate = DateTime.Now;
                     DateTime newDate = presDate.AddSeconds(seconds);
                     ini.Write("ConnectAllowTime", newDate.ToString() + "|" + secs.ToString(), HostDescription);

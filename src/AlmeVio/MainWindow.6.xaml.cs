@@ -35,7 +35,7 @@ namespace AlmeVio
             return System.Convert.ToBase64String(plainTextBytes);
         }
 
-        private static string JsonEscape(string value)
+        internal static string JsonEscape(string value)
         {
             if (value == null)
             {
@@ -72,14 +72,16 @@ namespace AlmeVio
 
                     if (response.StatusCode == HttpStatusCode.OK && isJson)
                     {
-                        StreamReader s = new StreamReader(response.GetResponseStream());
-                        result = s.ReadToEnd();
-                        response.Close();
-                        s.Close();
+                        using (response)
+                        using (StreamReader s = new StreamReader(response.GetResponseStream()))
+                        {
+                            result = s.ReadToEnd();
+                        }
                         returnVal = true;
                     }
                     else
                     {
+                        response.Close();
                         result = "NO INTERNET";
                         returnVal = false;
                     }
@@ -166,7 +168,7 @@ namespace AlmeVio
             IniFile filePath = new IniFile("RPCSettings.ini");
 
             Log.WriteErrorLog("RPC Writing PublicIP 1");
-            if (string.IsNullOrEmpty(filePath.Read("IP", RPC_INI_SEC_GEN)))
+            if (string.IsNullOrEmpty(filePath.Read("IP", RPC_INI_SEC_GEN)) || filePath.Read("IP", RPC_INI_SEC_GEN) == "1.1.1.1")
             {
                 string iP = GetPublicIP();
                 Log.WriteErrorLog("RPC Writing PublicIP 2");
@@ -425,10 +427,10 @@ namespace AlmeVio
                 "wss://"
                 + brokerServer
                 + "/proxy/remotehosts?"
-                + "username=" + Base64Decode(App.username)
+                + "username=" + System.Web.HttpUtility.UrlEncode(Base64Decode(App.username))
                 + "&machine_id=" + viewerMachineId
                 + "&action=connect"
-                + "&token=" + App.ViewerToken;
+                + "&token=" + System.Web.HttpUtility.UrlEncode(App.ViewerToken);
         }
 
         public static int VersionCheckForManyToOne()

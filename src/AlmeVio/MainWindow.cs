@@ -508,7 +508,7 @@ namespace AlmeVio
 
         private bool IsCodecEngineConnected(string hostMachineID)
         {
-            var viewerSession = PerformanceViewerSessionDetailsList?.FirstOrDefault(x => x.MachineID == hostMachineID);
+            var viewerSession = GetCodeEngineConnectionDetailsFromList(hostMachineID);
             if (viewerSession != null)
             {
                 return true;

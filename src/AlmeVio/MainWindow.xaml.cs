@@ -178,7 +178,7 @@ namespace AlmeVio
                     if (!Enum.TryParse(enumStr, out CoreViewerPipeMsg result))
                     {
                         Log.WriteErrorLog("CoreViewer Pipe Message : Invalid protocol received: " + enumStr);
-                        break;
+                        continue;
                     }
 
                     ProcessStatusMessageFromCoreViewer(result, receivedCoreViewerMessageList);

@@ -531,6 +531,7 @@ namespace AlmeVio
                         }
                     }
                 }
+                pList.ForEach(p => p.Dispose());
 
             }
             catch (Exception ev)
@@ -802,13 +803,17 @@ namespace AlmeVio
         {
             try
             {
-                NamedPipeServerStream? namedPipeServerStream = PerformanceViewerSessionDetailsList?.FirstOrDefault(x => x.MachineID == objHostDetails.macId && x.UserTopic == userTopic)?.NamedPipeServer;
+                NamedPipeServerStream? namedPipeServerStream;
+                lock (_lockSessionDetailsObject)
+                {
+                    namedPipeServerStream = PerformanceViewerSessionDetailsList?.FirstOrDefault(x => x.MachineID == objHostDetails.macId && x.UserTopic == userTopic)?.NamedPipeServer;
+                }
 
                 string pipeResponse = (double)command + "|" + msg;
                 if (namedPipeServerStream != null && namedPipeServerStream.IsConnected)
                 {
                     byte[] data = Encoding.ASCII.GetBytes(pipeResponse);
-                    namedPipeServerStream.WriteAsync(data, 0, data.Length);
+                    namedPipeServerStream.Write(data, 0, data.Length);
                     Log.WriteErrorLog("Message send to " + namedPipeServerStream.GetImpersonationUserName() + " pipe: " + pipeResponse);
                 }
                 else

@@ -311,7 +311,7 @@ namespace AlmeVio
                 dlg.FileName = "Whiteboard_" + sHostDesc + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png";
                 using (System.Drawing.Bitmap img = CaptureWindowScreenShot(hWnd))
                 {
-                    if (dlg.ShowDialog().GetValueOrDefault())
+                    if (img != null && dlg.ShowDialog().GetValueOrDefault())
                     {
                         img.Save(dlg.FileName, System.Drawing.Imaging.ImageFormat.Png);
                     }
@@ -332,6 +332,7 @@ namespace AlmeVio
         /// </summary>
         private static System.Drawing.Bitmap CaptureWindowScreenShot(IntPtr hWnd)
         {
+            System.Drawing.Bitmap bmp = null;
             try
             {
                 RECT windowRect;
@@ -340,7 +341,7 @@ namespace AlmeVio
 
                 var width = windowRect.Right - windowRect.Left;
                 var height = windowRect.Bottom - windowRect.Top;
-                var bmp = new System.Drawing.Bitmap(width, height);
+                bmp = new System.Drawing.Bitmap(width, height);
 
                 using (var gfx = System.Drawing.Graphics.FromImage(bmp))
                 {
@@ -357,6 +358,7 @@ namespace AlmeVio
             catch (Exception ex)
             {
                 Log.WriteErrorLog("E @ NewWhiteBoardToolBox - CaptureButton_Click : " + ex.ToString());
+                bmp?.Dispose();
                 return null;
             }
         }
@@ -458,8 +460,10 @@ namespace AlmeVio
                         IniFile ini = new IniFile("RPCSettings.ini");
                         ini.Write("WB", whiteBoardViewerMsg, "Whiteboard Broadcast");
 
-                        EventWaitHandle MyEvent = new EventWaitHandle(false, EventResetMode.ManualReset, DrawEvent);
-                        MyEvent.Set();
+                        using (EventWaitHandle MyEvent = new EventWaitHandle(false, EventResetMode.ManualReset, DrawEvent))
+                        {
+                            MyEvent.Set();
+                        }
                     }
                 }
             }

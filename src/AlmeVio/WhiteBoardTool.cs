@@ -29,8 +29,8 @@ namespace AlmeVio
         public const String HideCanvas="0";
 
         public const String LeftAllign="0";
-        public const String CenterAllign="0";
-        public const String RightAllign="0";
+        public const String CenterAllign="1";
+        public const String RightAllign="2";
         
     }
    

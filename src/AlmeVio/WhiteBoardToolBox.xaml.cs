@@ -589,7 +589,7 @@ namespace AlmeVio
 				sfd.FileName = "Whiteboard_" + this.sHostDesc + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png"; //E.g :Whiteboard_MachineName_20210303_155800
 				using (System.Drawing.Bitmap Image = CaptureWindowScreenShot(coreViewerRunningWindowHandle))
 				{
-					if (sfd.ShowDialog() == true)
+					if (Image != null && sfd.ShowDialog() == true)
 					{
 						Image.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Png);
 						string toolTipText = ZaldaRio.Properties.strings.String_ScreenShotSavedSuccessfully + ": \n" + sfd.FileName;
@@ -617,6 +617,7 @@ namespace AlmeVio
 		/// </summary>
 		static System.Drawing.Bitmap CaptureWindowScreenShot(IntPtr hWnd)
 		{
+			System.Drawing.Bitmap bitmap = null;
 			try
 			{
 				if (hWnd == IntPtr.Zero || !GetWindowRect(hWnd, out RECT rect))
@@ -624,7 +625,7 @@ namespace AlmeVio
 					return null;
 				}
 
-				System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(rect.Right - rect.Left, rect.Bottom - rect.Top);
+				bitmap = new System.Drawing.Bitmap(rect.Right - rect.Left, rect.Bottom - rect.Top);
 				using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
 				{
 					if (!PrintWindow(hWnd, graphics.GetHdc(), 2u))
@@ -638,6 +639,7 @@ namespace AlmeVio
 			catch (Exception ex)
 			{
 				Log.WriteErrorLog("E @ NewWhiteBoardToolBox - CaptureWindowScreenShot : " + ex.ToString());
+				bitmap?.Dispose();
 				return null;
 			}
 		}
@@ -740,9 +742,10 @@ namespace AlmeVio
 					Log.WriteErrorLog("Is Host Support WhiteBoardData Via MsgTo : " + IsSendWhiteBoardDataViaMsgTo.ToString());
 					if (IsSendWhiteBoardDataViaMsgTo)
 					{
+						string message = whiteBoardViewerMsg;
 						Thread preSetupThread = new Thread(() =>
 						{
-							objMainWindow.SendWhiteBoardDataMessageToHost(whiteBoardViewerMsg);
+							objMainWindow.SendWhiteBoardDataMessageToHost(message);
 						});
 						preSetupThread.SetApartmentState(ApartmentState.STA);
 						preSetupThread.Start();
@@ -752,8 +755,10 @@ namespace AlmeVio
 						Log.WriteErrorLog("Host Not Support WhiteBoardData Via MsgTo : " + IsSendWhiteBoardDataViaMsgTo.ToString() + " writing in ini section: Whiteboard Broadcast " + "");
 						var RPCSettingsFileData = new IniFile("RPCSettings.ini");
 						RPCSettingsFileData.Write("WB", whiteBoardViewerMsg, "Whiteboard Broadcast");
-						EventWaitHandle DrawWBEvent = new EventWaitHandle(false, EventResetMode.ManualReset, DrawEvent);
-						DrawWBEvent.Set();
+						using (EventWaitHandle DrawWBEvent = new EventWaitHandle(false, EventResetMode.ManualReset, DrawEvent))
+						{
+							DrawWBEvent.Set();
+						}
 					}
 
 				}

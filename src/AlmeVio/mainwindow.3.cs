@@ -39,6 +39,7 @@ namespace AlmeVio
         private static readonly object _lockSessionTimerObject = new object();
         public static string PKUsername = string.Empty;
         public static string PKPassword = string.Empty;
+        private bool IsBackupDownloadTried = false;
 
         public class ResourceSettings
         {
@@ -371,7 +372,7 @@ namespace AlmeVio
                 new ModifyRegistry().Write("", commandLine, key, App.AppLauncherProtocol + @"\DefaultIcon");
                 new ModifyRegistry().Write("", "", key, App.AppLauncherProtocol + @"\Shell");
                 new ModifyRegistry().Write("", "", key, App.AppLauncherProtocol + @"\Shell\Open");
-                new ModifyRegistry().Write("", commandLine + " %1", key, App.AppLauncherProtocol + @"\Shell\Open\command");
+                new ModifyRegistry().Write("", "\"" + commandLine + "\" \"%1\"", key, App.AppLauncherProtocol + @"\Shell\Open\command");
 
             }
             catch (Exception e)
@@ -408,7 +409,7 @@ namespace AlmeVio
             Uri Uri = new Uri(DownloadURL);      
             Client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClientDownloadProgressChanged);
             Client.DownloadFileCompleted += new AsyncCompletedEventHandler(Client_DownloadFileCompleted);
-            Client.DownloadFileAsync(Uri, App.dataPath + @"\CalvaBex\" + Setupname);
+            Client.DownloadFileAsync(Uri, Path.Combine(Path.GetTempPath(), Setupname));
         }
         private void Client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
@@ -421,7 +422,12 @@ namespace AlmeVio
                         ((WebClient)sender).DownloadFileCompleted -= new AsyncCompletedEventHandler(Client_DownloadFileCompleted);
                         ((WebClient)sender).DownloadProgressChanged -= new DownloadProgressChangedEventHandler(WebClientDownloadProgressChanged);
                     }
-
+                    if (IsBackupDownloadTried)
+                    {
+                        Log.WriteErrorLog("Download failed again [" + e.Error.Message + "]");
+                        System.Environment.Exit(0);
+                    }
+                    IsBackupDownloadTried = true;
                     BackupForDownload(Setupname, DownloadURL);
 
                     return;
@@ -568,7 +574,8 @@ namespace AlmeVio
             WebClient Client = new WebClient();
             Client.DownloadFileCompleted += new AsyncCompletedEventHandler(Client_OPenerDownloadFileCompleted);
             Client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClientOPenerDownloadProgressChanged);            
-            Client.DownloadFileAsync(new Uri(OpenerDownloadUrl), App.dataPath);
+            Directory.CreateDirectory(App.dataPath + @"\CalvaBexAppLauncher");
+            Client.DownloadFileAsync(new Uri(OpenerDownloadUrl), App.dataPath + @"\CalvaBexAppLauncher\ZaldaRio.exe");
         }
         private void WebClientOPenerDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {            
@@ -580,7 +587,8 @@ namespace AlmeVio
             {
                 if (e.Error != null)
                 {
-                    return;
+                    Log.WriteErrorLog("Opener download failed [" + e.Error.Message + "]");
+                    System.Environment.Exit(0);
                 }
                 if (sender is WebClient)
                 {
@@ -623,18 +631,24 @@ namespace AlmeVio
         {
             try
             {
-                Log.WriteErrorLog(" Downloaded exe path  " + App.dataPath + @"\CalvaBex\" + exename);
-                if (File.Exists(App.dataPath + @"\CalvaBex\" + exename))
+                Log.WriteErrorLog(" Downloaded exe path  " + Path.Combine(Path.GetTempPath(), exename));
+                if (File.Exists(Path.Combine(Path.GetTempPath(), exename)))
                 {
                     ProcessStartInfo info = new ProcessStartInfo
                     {
-                        FileName = App.dataPath + @"\CalvaBex\" + exename
+                        FileName = Path.Combine(Path.GetTempPath(), exename)
                     };
-                    String exe = App.dataPath + @"\CalvaBex\" + exename;
+                    String exe = Path.Combine(Path.GetTempPath(), exename);
                     info.Arguments = "/SILENT /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /WEB";
-                    Process.Start(info);
-                    Thread.Sleep(10000);
-                    IsJalveraApplicationInstalled();                   
+                    using (Process setup = Process.Start(info))
+                    {
+                        setup.WaitForExit();
+                    }
+                    if (!IsJalveraApplicationInstalled())
+                    {
+                        Log.WriteErrorLog(" Installation failed in - InstallCalvaBex");
+                        System.Environment.Exit(0);
+                    }
                     Log.WriteErrorLog(" Installation Completed - before launching JALVERA");
                     IniFile AppLauncherTimeStamp = new IniFile("Path.INI");
 
@@ -644,8 +658,6 @@ namespace AlmeVio
                         AppLauncherTimeStamp.Write("WebLauncherFirstBestProxy", App.FirstBestproxy, "JALVERAAppLauncher");
                         AppLauncherTimeStamp.Write("WebLauncherSecondBestProxy", App.Secondbestproxy, "JALVERAAppLauncher");                      
                     }
-                    
-                    Thread.Sleep(10000);                    
                     
                     try
                     {
@@ -782,7 +794,7 @@ namespace AlmeVio
                     Client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(WebClientOPenerDownloadProgressChanged);
                     Client.DownloadFileCompleted += new AsyncCompletedEventHandler(Client_OPenerDownloadFileCompleted);
                 }
-                Client.DownloadFileAsync(Uri, App.dataPath + @"\CalvaBex\" + exeName);
+                Client.DownloadFileAsync(Uri, Path.Combine(Path.GetTempPath(), exeName));
             }
             catch (Exception ex)
             {
@@ -940,9 +952,9 @@ namespace AlmeVio
                     {
                         flagvalue = JsonConvert.DeserializeObject<Flag12Class>(App.CmdLineArgs.flag12);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        Log.WriteErrorLog("E @ PopulateFlag12Value parsing : " + ex.Message);
                     }
                    if(flagvalue!=null)                    
                    {

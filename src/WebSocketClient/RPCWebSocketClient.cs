@@ -116,7 +116,7 @@ namespace WebSocketClient
             if (nTimeout > -1)
             {
                 int nCount = 0;
-                nTimeout = (nTimeout > 1000) ? (nTimeout / 50) : 200;
+                nTimeout = (nTimeout > 1000) ? (nTimeout / 100) : 200;
                 while (_binaryMessageQueue.Count <= 0)
                 {
                     nCount += 1;
@@ -134,7 +134,10 @@ namespace WebSocketClient
                     Thread.Sleep(100);
                 }
             }
-            return _binaryMessageQueue.Dequeue();
+            lock (_handle)
+            {
+                return _binaryMessageQueue.Dequeue();
+            }
         }
         public String RecieveDataAsString()
         {

@@ -119,7 +119,7 @@ namespace ZaldaRio
             if (nTimeout > -1)
             {
                 int nTimeInTot = 0;
-                nTimeout = nTimeout > 1000 ? nTimeout / 50 : 200;
+                nTimeout = nTimeout > 1000 ? nTimeout / 100 : 200;
                 while (_binaryMessageQueue.Count <= 0)
                 {
                     nTimeInTot++;
@@ -133,7 +133,8 @@ namespace ZaldaRio
             else
                 while (_binaryMessageQueue.Count <= 0)
                     Thread.Sleep(100);
-            return _binaryMessageQueue.Dequeue();
+            lock (_handle)
+                return _binaryMessageQueue.Dequeue();
         }
         public string RecieveDataAsString()
         {

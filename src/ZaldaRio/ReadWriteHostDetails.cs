@@ -73,7 +73,7 @@ namespace ZaldaRio
                                     }
                                     hostDescExists = true;
                                 }
-                                else if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey").Value.Trim()))
+                                else if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey")?.Value.Trim()))
                                 {
                                     // APC STORED KEY FORMAT
                                     connAsHost = childNode.Attributes.GetNamedItem("Hostname").Value.Trim() + "|" +
@@ -176,6 +176,7 @@ namespace ZaldaRio
                         {
                             break; ;
                         }
+                        hostDetails = null;
                     }
                 }
                 if (hostDetails != null)
@@ -219,7 +220,7 @@ namespace ZaldaRio
                             document.Save(configFilePath);
                             return;
                         }
-                        var xE1 = document.Descendants("CalvaBex").Descendants(convertedUsername).Descendants("HostDesc").Where(m => (string)m.Attribute("Hostname") == hostDetails[0]);
+                        var xE1 = document.Descendants("CalvaBex").Descendants(convertedUsername).Descendants("HostDesc").Where(m => hostDetails != null && (string)m.Attribute("Hostname") == hostDetails[0]);
                         XElement realDescNode = xE1.FirstOrDefault();
                         if (realDescNode != null)
                         {
@@ -282,8 +283,9 @@ namespace ZaldaRio
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.WriteErrorLog("Exception @ WriteHostDescriptionsXML: " + ex.Message);
             }
         }
         public static void ReadHostDescriptionsXML(out Dictionary<string, string> HostDic)
@@ -324,6 +326,7 @@ namespace ZaldaRio
                             {
                                 if (childNode.Attributes.Count >= 2)
                                 {
+                                    selHostKey = selHostUser = selHostPass = isEnabled = string.Empty;
                                     selHostName = childNode.Attributes.GetNamedItem("Hostname").Value.Trim();
                                     if (childNode.Attributes.GetNamedItem("IsEnabled")!=null)
                                     {
@@ -847,7 +850,7 @@ namespace ZaldaRio
                                 {
                                     // Check whether it is APC or AWL locked connection
                                     if (childNode.Attributes.Count == 3 &&
-                                        !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey").Value.Trim()) &&
+                                        !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey")?.Value.Trim()) &&
                                         lockedCheck == "APC")
                                     {
                                         entryToRemove = true;
@@ -868,7 +871,7 @@ namespace ZaldaRio
                                     }
                                     if (!entryToRemove)
                                     {
-                                        if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey").Value.Trim()))
+                                        if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey")?.Value.Trim()))
                                         {
                                             // APC STORED KEY FORMAT
                                             newEntry = childNode.Attributes.GetNamedItem("Hostname").Value.Trim() + "|" + childNode.Attributes.GetNamedItem("Hostkey").Value.Trim();
@@ -881,7 +884,7 @@ namespace ZaldaRio
                                         }
                                     }
                                 }
-                                else if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey").Value.Trim()))
+                                else if (childNode.Attributes.Count == 3 && !string.IsNullOrEmpty(childNode.Attributes.GetNamedItem("Hostkey")?.Value.Trim()))
                                 {
                                     // APC STORED KEY FORMAT
                                     newEntry = childNode.Attributes.GetNamedItem("Hostname").Value.Trim() + "|" +

@@ -119,7 +119,7 @@ namespace ZaldaRio
             bool retStatus = false;
             try
             {
-                Regex regex = new Regex("[\\/:*?\"/<>|]");
+                Regex regex = new Regex("[\\\\/:*?\"/<>|]");
                 if (regex.IsMatch(hostDesc))
                     retStatus = true;
             }
@@ -149,6 +149,7 @@ namespace ZaldaRio
             catch (Exception ex)
             {
                 AlmeVio.Log.WriteErrorLog("Error while converting from base64 to special character in CheckForBase64Encoding(). Error : " + ex?.Message);
+                machineDescription = machineName;
             }
             return machineDescription;
         }

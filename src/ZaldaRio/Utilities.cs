@@ -140,7 +140,7 @@ namespace ZaldaRio
                     machineDescription = machineName;
             }
             catch (Exception ex)
-            { AlmeVio.Log.WriteErrorLog("Error while converting from base64 to special character in CheckForBase64Encoding(). Error : " + ex?.Message); }
+            { AlmeVio.Log.WriteErrorLog("Error while converting from base64 to special character in CheckForBase64Encoding(). Error : " + ex?.Message); machineDescription = machineName; }
             return machineDescription;
         }
         static bool IsBase64Encoded(string machineName)
