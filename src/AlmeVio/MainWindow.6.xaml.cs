@@ -168,7 +168,8 @@ namespace AlmeVio
             IniFile filePath = new IniFile("RPCSettings.ini");
 
             Log.WriteErrorLog("RPC Writing PublicIP 1");
-            if (string.IsNullOrEmpty(filePath.Read("IP", RPC_INI_SEC_GEN)) || filePath.Read("IP", RPC_INI_SEC_GEN) == "1.1.1.1")
+            string storedIP = filePath.Read("IP", RPC_INI_SEC_GEN);
+            if (string.IsNullOrEmpty(storedIP) || storedIP == "1.1.1.1")
             {
                 string iP = GetPublicIP();
                 Log.WriteErrorLog("RPC Writing PublicIP 2");
