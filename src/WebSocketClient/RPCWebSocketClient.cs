@@ -14,7 +14,7 @@ namespace WebSocketClient
     public class RPCWebSocketClient
     {
         private WebSocket ws;
-        private Object _handle = null;
+        private Object _queueLock = null;
         private Queue<byte[]> _binaryMessageQueue = null;
         private ConcurrentQueue<string> _textMessageQueue = null;
         public bool isConnected = false;
@@ -24,7 +24,7 @@ namespace WebSocketClient
         public RPCWebSocketClient(string url, string urlProxy, string username, string password)
         {
             // add tls12 protocol for secure connection
-            SslProtocols secureProtocals = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
+            SslProtocols secureProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
                 delegate (object s, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors sslPolicyErrors)
                 {
@@ -33,7 +33,7 @@ namespace WebSocketClient
             ws = new WebSocket(url);
             if (ws != null)
             {
-                _handle = new object();
+                _queueLock = new object();
                 ws.OnOpen += ws_OnOpen;
                 ws.OnMessage += ws_OnMessage;
                 ws.OnError += ws_OnError;
@@ -41,7 +41,7 @@ namespace WebSocketClient
                 ws.EmitOnPing = true;
                 _binaryMessageQueue = new Queue<byte[]>();
                 _textMessageQueue = new ConcurrentQueue<string>(); // new text message queue
-                ws.SslConfiguration.EnabledSslProtocols = secureProtocals;
+                ws.SslConfiguration.EnabledSslProtocols = secureProtocols;
                 if (urlProxy != null)
                     ws.SetProxy(urlProxy, username, password);
                 ws.Connect();
@@ -62,7 +62,7 @@ namespace WebSocketClient
         {
             if (e.IsBinary)
             {
-                lock (_handle)
+                lock (_queueLock)
                 {
                     try
                     {
@@ -95,7 +95,7 @@ namespace WebSocketClient
                 } 
                 else
                 {
-                    lock (_handle)
+                    lock (_queueLock)
                     {
                         if (!e.Data.Contains("host_details"))
                             _textMessageQueue.Enqueue(e.Data);
@@ -134,7 +134,7 @@ namespace WebSocketClient
                     Thread.Sleep(100);
                 }
             }
-            lock (_handle)
+            lock (_queueLock)
             {
                 return _binaryMessageQueue.Dequeue();
             }
