@@ -63,7 +63,6 @@ namespace ZaldaRio
                     Message = message
                 };
                 NotificationManager.GetInstance.Show(content, timeOut);
-                content = null;
             }
             catch (Exception ex)
             {

@@ -14,7 +14,7 @@ namespace ZaldaRio
     public class RPCWebSocketClientCodec
     {
         WebSocket ws;
-        private object _handle;
+        private object _queueLock;
         private Queue<byte[]> _binaryMessageQueue;
         private ConcurrentQueue<string> _textMessageQueue = new ConcurrentQueue<string>();
         public bool isConnected;
@@ -23,7 +23,7 @@ namespace ZaldaRio
         public event EventHandler onDisconnected;
         public RPCWebSocketClientCodec(string url,string urlProxy,string username,string password)
         {
-            SslProtocols tSpProt = SslProtocols.Tls
+            SslProtocols secureProtocols = SslProtocols.Tls
                                 | SslProtocols.Tls11
                                 | SslProtocols.Tls12;
             ServicePointManager.ServerCertificateValidationCallback = delegate (object o, X509Certificate certificate, X509Chain chain, SslPolicyErrors e)
@@ -33,7 +33,7 @@ namespace ZaldaRio
             ws = new WebSocket(url);
             if (ws != null)
             {
-                _handle = new object();
+                _queueLock = new object();
                 ws.OnOpen += ws_OnOpen;
                 ws.OnMessage += ws_OnMessage;
                 ws.OnError += ws_OnError;
@@ -41,7 +41,7 @@ namespace ZaldaRio
                 ws.EmitOnPing = true;
                 _binaryMessageQueue = new Queue<byte[]>();
                 _textMessageQueue = new ConcurrentQueue<string>();
-                ws.SslConfiguration.EnabledSslProtocols = tSpProt;
+                ws.SslConfiguration.EnabledSslProtocols = secureProtocols;
                 ws.SslConfiguration.ServerCertificateValidationCallback = delegate (object o, X509Certificate certificate, X509Chain chain, SslPolicyErrors e)
                 {
                     return e == SslPolicyErrors.None;
@@ -67,7 +67,7 @@ namespace ZaldaRio
         {
             if (e.IsBinary)
             {
-                lock (_handle)
+                lock (_queueLock)
                 {
                     try
                     {
@@ -98,7 +98,7 @@ namespace ZaldaRio
                     }
                 }
                 else
-                    lock (_handle)
+                    lock (_queueLock)
                     {
                         if (!e.Data.Contains("host_details"))
                             _textMessageQueue.Enqueue(e.Data);
@@ -133,7 +133,7 @@ namespace ZaldaRio
             else
                 while (_binaryMessageQueue.Count <= 0)
                     Thread.Sleep(100);
-            lock (_handle)
+            lock (_queueLock)
                 return _binaryMessageQueue.Dequeue();
         }
         public string RecieveDataAsString()
@@ -161,7 +161,7 @@ namespace ZaldaRio
                 }
                 Thread.Sleep(100);
             }
-            lock (_handle)
+            lock (_queueLock)
             {
                 _textMessageQueue.TryDequeue(out strData);
                 return strData;

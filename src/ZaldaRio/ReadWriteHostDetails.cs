@@ -22,19 +22,15 @@ namespace ZaldaRio
             List<string> hostDetails = new List<string>();
             try
             {
-                XmlDocument XDocument = new XmlDocument();
+                XmlDocument xmlDocument = new XmlDocument();
                 bool isConnectAsEnabled = false;
-                IniFile destPath = new IniFile("Path.INI");
-                string dataPath = destPath.Read("path", "Path");
-                Log.WriteErrorLog("data path: " + dataPath.ToString());
+                IniFile pathIni = new IniFile("Path.INI");
+                string dataPath = pathIni.Read("path", "Path");
+                Log.WriteErrorLog("data path: " + dataPath);
                 if (File.Exists(dataPath + @"HostDescriptions.xml"))
                 {
-                    XDocument.Load(dataPath + @"HostDescriptions.xml");
-                    XmlNodeList mainNodes = XDocument.SelectNodes("/CalvaBex");
-                    string hostName = string.Empty;
-                    string hostKey = string.Empty;
-                    string hostUser = string.Empty;
-                    string hostPass = string.Empty;
+                    xmlDocument.Load(dataPath + @"HostDescriptions.xml");
+                    XmlNodeList mainNodes = xmlDocument.SelectNodes("/CalvaBex");
 					string loggedIn = string.Empty;
                     XmlNode xmlNode = mainNodes.Item(0);
                     loggedIn = App.WebLoggedinUser;
@@ -144,13 +140,13 @@ namespace ZaldaRio
             catch (Exception) { }
             }
         }
-        public static void WriteHostDescriptionsXML(List<String> hDList, string modifyValue, string hostDesc, bool deleteentty = false)
+        public static void WriteHostDescriptionsXML(List<String> hostDetailsList, string modifyValue, string hostDesc, bool deleteEntry = false)
         {
             IniFile Inifile = new IniFile("RPCSettings.ini");
-            IniFile destPath = new IniFile("Path.INI");
-            string dataPath = destPath.Read("path", "Path");
+            IniFile pathIni = new IniFile("Path.INI");
+            string dataPath = pathIni.Read("path", "Path");
             string configFilePath = dataPath + @"HostDescriptions.xml";
-            Log.WriteErrorLog("data path: " + dataPath.ToString());
+            Log.WriteErrorLog("data path: " + dataPath);
             string loggedInUserId = string.Empty;
             loggedInUserId = App.WebLoggedinUser;
             if (string.IsNullOrEmpty(loggedInUserId))
@@ -159,22 +155,20 @@ namespace ZaldaRio
             }
             string convertedUsername = Convert.ToBase64String(Encoding.UTF8.GetBytes(loggedInUserId));
             convertedUsername = XmlConvert.EncodeName(convertedUsername);
-            Log.WriteErrorLog("User : " + loggedInUserId.ToString());
-            Log.WriteErrorLog("ConvertedUsername : " + convertedUsername.ToString());
+            Log.WriteErrorLog("User : " + loggedInUserId);
+            Log.WriteErrorLog("ConvertedUsername : " + convertedUsername);
             string[] hostDetails = null;
-            string hostName = string.Empty;
-            string hostKeyOrUserPass = string.Empty;
             int set = 0;
             if (modifyValue == "modifyUser")
             {
-                foreach (string hastStr in hDList)
+                foreach (string hostEntry in hostDetailsList)
                 {
-                    hostDetails = hastStr.Split('|');
+                    hostDetails = hostEntry.Split('|');
                     if (!string.IsNullOrEmpty(hostDesc))
                     {
                         if (hostDetails[0].ToLower() == hostDesc.ToLower())
                         {
-                            break; ;
+                            break;
                         }
                         hostDetails = null;
                     }
@@ -193,7 +187,6 @@ namespace ZaldaRio
                 }
                 else
                 {
-                    XmlNode rootNode = objDoc.DocumentElement;
                     XmlElement rootElm = objDoc.CreateElement(string.Empty, "CalvaBex", string.Empty);
                     objDoc.AppendChild(rootElm);
                     XmlElement child = objDoc.CreateElement(string.Empty, convertedUsername, string.Empty);
@@ -208,7 +201,7 @@ namespace ZaldaRio
             try
             {
                 XmlNode rootNode = objDoc.DocumentElement;
-                if (objDoc.SelectNodes(rootNode.Name.ToString()) != null)
+                if (objDoc.SelectNodes(rootNode.Name) != null)
                 {
                     XDocument document = XDocument.Load(configFilePath);
                     XElement xE = document.Descendants("CalvaBex").Descendants(convertedUsername).FirstOrDefault();
@@ -232,7 +225,7 @@ namespace ZaldaRio
                     {
                         try
                         {
-                            if (!deleteentty)
+                            if (!deleteEntry)
                             {
                                 switch (set)
                                 {
@@ -304,13 +297,13 @@ namespace ZaldaRio
                 loggedInUserId = XmlConvert.EncodeName(loggedInUserId);
                 try
                 {
-                    XmlDocument XDocument = new XmlDocument();
-                    IniFile destPath = new IniFile("Path.INI");
-                    string dataPath = destPath.Read("path", "Path");
+                    XmlDocument xmlDocument = new XmlDocument();
+                    IniFile pathIni = new IniFile("Path.INI");
+                    string dataPath = pathIni.Read("path", "Path");
                     if (File.Exists(dataPath + @"HostDescriptions.xml"))
                     {
-                        XDocument.Load(dataPath + @"HostDescriptions.xml");
-                        XmlNodeList mainNodes = XDocument.SelectNodes("/CalvaBex");
+                        xmlDocument.Load(dataPath + @"HostDescriptions.xml");
+                        XmlNodeList mainNodes = xmlDocument.SelectNodes("/CalvaBex");
                         string selHostName = string.Empty;
                         string selHostKey = string.Empty;
                         string selHostUser = string.Empty;
@@ -443,7 +436,7 @@ namespace ZaldaRio
                 catch (System.Exception ex)
                 {
                     Log.WriteErrorLog("3");
-                    Log.WriteErrorLog("Exception @ ReadHostDescriptionsXML: " + ex.Message.ToString());
+                    Log.WriteErrorLog("Exception @ ReadHostDescriptionsXML: " + ex.Message);
                 }
             }
         }
@@ -479,7 +472,7 @@ namespace ZaldaRio
             }
             catch (Exception ex)
             {
-                Log.WriteErrorLog("Exception @ CheckCredentialsFromCommandLineXML: " + ex.Message.ToString());
+                Log.WriteErrorLog("Exception @ CheckCredentialsFromCommandLineXML: " + ex.Message);
             }
             }
 
@@ -493,17 +486,14 @@ namespace ZaldaRio
             List<string> hostDetails = new List<string>();
             try
             {
-                XmlDocument XDocument = new XmlDocument();
-                Inifile = new IniFile("RPCSettings.ini");
-                IniFile destPath = new IniFile("Path.INI");
-                string dataPath = destPath.Read("path", "Path");
-                Log.WriteErrorLog("data path: " + dataPath.ToString());
+                XmlDocument xmlDocument = new XmlDocument();
+                IniFile pathIni = new IniFile("Path.INI");
+                string dataPath = pathIni.Read("path", "Path");
+                Log.WriteErrorLog("data path: " + dataPath);
                 if (File.Exists(dataPath + @"HostDescRM.xml"))
                 {
-                    XDocument.Load(dataPath + @"HostDescRM.xml");
-                    XmlNodeList mainNodes = XDocument.SelectNodes("/CalvaBex");
-                    string hostName = string.Empty;
-                    string hostKey = string.Empty;
+                    xmlDocument.Load(dataPath + @"HostDescRM.xml");
+                    XmlNodeList mainNodes = xmlDocument.SelectNodes("/CalvaBex");
                     XmlNode xmlNode = mainNodes.Item(0);
 					string loggedIn = string.Empty;
                     loggedIn = App.WebLoggedinUser;
@@ -575,15 +565,15 @@ namespace ZaldaRio
             catch (Exception) { }
             }
         }
-        private static void WriteHostDescriptionsRMXML(List<String> hDList, string hostDesc)
+        private static void WriteHostDescriptionsRMXML(List<String> hostDetailsList, string hostDesc)
         {
             try
             {
                 IniFile Inifile = new IniFile("RPCSettings.ini");
-                IniFile destPath = new IniFile("Path.INI");
-                string dataPath = destPath.Read("path", "Path");
+                IniFile pathIni = new IniFile("Path.INI");
+                string dataPath = pathIni.Read("path", "Path");
                 string configFilePath = dataPath + @"HostDescRM.xml";
-                Log.WriteErrorLog("data path: " + dataPath.ToString());
+                Log.WriteErrorLog("data path: " + dataPath);
                 string loggedInUserId = string.Empty;
                 loggedInUserId = App.WebLoggedinUser;
                 if (string.IsNullOrEmpty(loggedInUserId))
@@ -592,19 +582,17 @@ namespace ZaldaRio
                 }
                 string convertedUsername = Convert.ToBase64String(Encoding.UTF8.GetBytes(loggedInUserId));
                 convertedUsername = XmlConvert.EncodeName(convertedUsername);
-                Log.WriteErrorLog("User : " + loggedInUserId.ToString());
-                Log.WriteErrorLog("ConvertedUsername : " + convertedUsername.ToString());
+                Log.WriteErrorLog("User : " + loggedInUserId);
+                Log.WriteErrorLog("ConvertedUsername : " + convertedUsername);
                 string[] hostDetails = null;
-                string hostName = string.Empty;
-                string hostKeyOrUserPass = string.Empty;
-                foreach (string hastStr in hDList)
+                foreach (string hostEntry in hostDetailsList)
                 {
-                    hostDetails = hastStr.Split('|');
+                    hostDetails = hostEntry.Split('|');
                     if (!string.IsNullOrEmpty(hostDesc))
                     {
                         if (hostDetails[0].ToLower() == hostDesc.ToLower())
                         {
-                            break; ;
+                            break;
                         }
                     }
                 }
@@ -618,7 +606,6 @@ namespace ZaldaRio
                     }
                     else
                     {
-                        XmlNode rootNode = objDoc.DocumentElement;
                         XmlElement rootElm = objDoc.CreateElement(string.Empty, "CalvaBex", string.Empty);
                         objDoc.AppendChild(rootElm);
                         XmlElement child = objDoc.CreateElement(string.Empty, convertedUsername, string.Empty);
@@ -633,7 +620,7 @@ namespace ZaldaRio
                 try
                 {
                     XmlNode rootNode = objDoc.DocumentElement;
-                    if (objDoc.SelectNodes(rootNode.Name.ToString()) != null)
+                    if (objDoc.SelectNodes(rootNode.Name) != null)
                     {
                         XDocument document = XDocument.Load(configFilePath);
                         XElement xE = document.Descendants("CalvaBex").Descendants(convertedUsername).FirstOrDefault();
@@ -699,14 +686,14 @@ namespace ZaldaRio
             convertedUsername = XmlConvert.EncodeName(convertedUsername);
                 try
                 {
-                    XmlDocument XDocument = new XmlDocument();
-                    IniFile destPath = new IniFile("Path.INI");
-                    string dataPath = destPath.Read("path", "Path");
-                    Log.WriteErrorLog("data path: " + dataPath.ToString());
+                    XmlDocument xmlDocument = new XmlDocument();
+                    IniFile pathIni = new IniFile("Path.INI");
+                    string dataPath = pathIni.Read("path", "Path");
+                    Log.WriteErrorLog("data path: " + dataPath);
                     if (File.Exists(dataPath + @"HostDescRM.xml"))
                     {
-                        XDocument.Load(dataPath + @"HostDescRM.xml");
-                        XmlNodeList mainNodes = XDocument.SelectNodes("/CalvaBex");
+                        xmlDocument.Load(dataPath + @"HostDescRM.xml");
+                        XmlNodeList mainNodes = xmlDocument.SelectNodes("/CalvaBex");
                         string selHostName = string.Empty;
                         string selHostKey = string.Empty;
                         XmlNode xmlNode = mainNodes.Item(0);
@@ -787,9 +774,8 @@ namespace ZaldaRio
                     {
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         {
-                            byte[] Cipher = new byte[cipher.Length];
-                            csDecrypt.Read(Cipher, 0, Cipher.Length);
-                            fromEncrypt = Cipher.ToArray();
+                            fromEncrypt = new byte[cipher.Length];
+                            csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
                         }
                     }
                 }
@@ -812,20 +798,15 @@ namespace ZaldaRio
             List<string> hostDetails = new List<string>();
             try
             {
-                XmlDocument XDocument = new XmlDocument();
-                Inifile = new IniFile("RPCSettings.ini");
-                IniFile destPath = new IniFile("Path.INI");
-                string dataPath = destPath.Read("path", "Path");
-                Log.WriteErrorLog("data path: " + dataPath.ToString());
+                XmlDocument xmlDocument = new XmlDocument();
+                IniFile pathIni = new IniFile("Path.INI");
+                string dataPath = pathIni.Read("path", "Path");
+                Log.WriteErrorLog("data path: " + dataPath);
                 if (File.Exists(dataPath + @"HostDescriptions.xml"))
                 {
-                    XDocument.Load(dataPath + @"HostDescriptions.xml");
-                    XmlNodeList mainNodes = XDocument.SelectNodes("/CalvaBex");
+                    xmlDocument.Load(dataPath + @"HostDescriptions.xml");
+                    XmlNodeList mainNodes = xmlDocument.SelectNodes("/CalvaBex");
                     string lockedCheck = PKAWL;
-                    string hostName = string.Empty;
-                    string hostKey = string.Empty;
-                    string hostUser = string.Empty;
-                    string hostPass = string.Empty;
                     bool entryToRemove = false;
                     XmlNode xmlNode = mainNodes.Item(0);
 
@@ -912,7 +893,7 @@ namespace ZaldaRio
             }
             catch (Exception ex) 
             { 
-                Log.WriteErrorLog("Exception @ Delete: " + ex.Message.ToString()); 
+                Log.WriteErrorLog("Exception @ Delete: " + ex.Message); 
             }
             try
             {
@@ -951,13 +932,12 @@ namespace ZaldaRio
                 }
                 string convertedUsername = Convert.ToBase64String(Encoding.UTF8.GetBytes(loggedInUserId));
                 convertedUsername = XmlConvert.EncodeName(convertedUsername);
-                string hostData;
                 string hostWinPass;
                 string hostWinUser;
                 string isRemember;
                 string hostWinUserFinal = string.Empty;
-                IniFile destPath = new IniFile("Path.INI");
-                string configFilePath = destPath.Read("path", "Path") + @"CmdHostDescriptions.xml";
+                IniFile pathIni = new IniFile("Path.INI");
+                string configFilePath = pathIni.Read("path", "Path") + @"CmdHostDescriptions.xml";
                 if (File.Exists(configFilePath))
                 {
                     var document = XDocument.Load(configFilePath);
