@@ -87,7 +87,7 @@ namespace AlmeVio
 
             try
             {
-                Log.WriteErrorLog("Am - Cancel or Close clicked");
+                Log.WriteErrorLog("AnimationWindow - Cancel or Close clicked");
                 System.Windows.Application.Current.Dispatcher.Invoke(new System.Action(() =>
                 {
                     Hide();

@@ -1,6 +1,5 @@
 /*
- * Command codes in two identical enums at 1017 to 1025, and general session commands at 2001 to
- * 2005.
+ * Command codes at 1017 to 1025, and general session commands at 2001 to 2005.
  */
 namespace AlmeVio
 {
@@ -17,22 +16,6 @@ namespace AlmeVio
         CancelFTConnection=1025
     }
 
-    /// <summary>
-    /// Same names and numbers as CalvaBexPerformanceCommand, so a cast between the two keeps the
-    /// member name.
-    /// </summary>
-    public enum CalvaBexPerformanceCommand2
-    {
-        ConnectToHost = 1017,
-        ExitApp = 1018,
-        ConnectToChat = 1019,
-        ConnectToFTU = 1020,
-        Restart = 1021,
-        RestartSafeMode = 1022,
-        CancelConnection = 1023,
-        SendErrorReport = 1024,
-        CancelFTConnection=1025
-    }
     public enum CalvaBexPerformanceGeneralCommands
     {
         SessionId = 2001,  

@@ -108,7 +108,7 @@ namespace AlmeVio
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    this.Am.Hide();
+                    this.objAnimationWindow.Hide();
 
                     CalvaBexAppLauncher.RPCMessageBox rPCMessageBox = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.None);
                     rPCMessageBox.txtMessage.Text = ZaldaRio.Properties.strings.String_ConnFailedRemoteRefused;
@@ -131,16 +131,16 @@ namespace AlmeVio
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    this.Am.TextContent.Margin = new Thickness(-5, 20, 0, 35);
-                    this.Am.TextContent.Width = 250;
-                    this.Am.TextContent.Text = WaitingForRemoteUser;
-                    this.Am.TextContent.Height = 50;
+                    this.objAnimationWindow.TextContent.Margin = new Thickness(-5, 20, 0, 35);
+                    this.objAnimationWindow.TextContent.Width = 250;
+                    this.objAnimationWindow.TextContent.Text = WaitingForRemoteUser;
+                    this.objAnimationWindow.TextContent.Height = 50;
                     if (WaitingForRemoteUser.Length > 66)
                     {
-                        this.Am.TextContent.Text = WaitingForRemoteUser.Substring(0, 63) + "...";
+                        this.objAnimationWindow.TextContent.Text = WaitingForRemoteUser.Substring(0, 63) + "...";
                     }
-                    this.Am.TextContent.ToolTip = WaitingForRemoteUser;
-                    this.Am.Show();
+                    this.objAnimationWindow.TextContent.ToolTip = WaitingForRemoteUser;
+                    this.objAnimationWindow.Show();
 
                 }));
             }
@@ -262,11 +262,11 @@ namespace AlmeVio
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteErrorLog("E @ SNC Fiag12 parsing [" + ex.ToString() + "][" + App.CmdLineArgs.flag12 + "]");
+                    Log.WriteErrorLog("E @ SNC Flag12 parsing [" + ex.ToString() + "][" + App.CmdLineArgs.flag12 + "]");
                 }
 
                 this.SendFileTransferStartMessageToRPCHost(this.objHostDetails.macId, this.objHostDetails.username, isPerformanceViewerFT);
-                StartConnectionTimer(ResponseFromHostMessageTo.FileTransfer, this.objHostDetails.macId, 15000);
+                StartConnectionTimer(ResponseFromHostMessageTo.FileTransfer, this.objHostDetails.macId, PredefinedElements.RPC_HOST_STATE_TIME_OUT);
             }
             catch (Exception ex)
             {
@@ -712,7 +712,7 @@ namespace AlmeVio
             else if (hostOS == ProcessTypes.NATIVE_IOS)
                 protocolVersion = new Version("1.0.5");
 
-            return (winHostVersion.CompareTo(protocolVersion) >= 0) ? true : false;
+            return winHostVersion.CompareTo(protocolVersion) >= 0;
         }
 
         private bool VersionCheckForAllowDeny(int hostOS, string hostVersion)
@@ -723,7 +723,7 @@ namespace AlmeVio
             if (hostOS == ProcessTypes.ANDROID)
                 protocolVersion = new Version("7.6.30");
 
-            return (winHostVersion.CompareTo(protocolVersion) >= 0) ? true : false;
+            return winHostVersion.CompareTo(protocolVersion) >= 0;
         }
 
         private bool VersionCheckForManyToOne(int hostOS, string hostVersion, string hostOSVersion)
@@ -744,7 +744,7 @@ namespace AlmeVio
             else if (hostOS == ProcessTypes.OSX)
                 protocolVersion = new Version("4.6.0");
 
-            return (winHostVersion.CompareTo(protocolVersion) >= 0) ? true : false;
+            return winHostVersion.CompareTo(protocolVersion) >= 0;
         }
 
         private bool VersionCheckForUnicodeSupport(int hostOS, string hostVersion, string hostOSVersion)
@@ -760,14 +760,14 @@ namespace AlmeVio
                 var protocolVersion = new Version("7.6.49");
                 Version winHostVersion = new Version(hostVersion);
 
-                return (winHostVersion.CompareTo(protocolVersion) >= 0) ? true : false;
+                return winHostVersion.CompareTo(protocolVersion) >= 0;
             }
             else if (hostOS == ProcessTypes.ANDROID)
             {
                 var protocolVersion = new Version("7.6.34");
                 Version androidversion = new Version(hostVersion);
 
-                return (androidversion.CompareTo(protocolVersion) >= 0) ? true : false;
+                return androidversion.CompareTo(protocolVersion) >= 0;
             }
             else if (hostOS == ProcessTypes.OSX)
                 return true;
@@ -944,7 +944,7 @@ namespace AlmeVio
             if (hostOS == ProcessTypes.ANDROID)
                 protocolVersion = new Version("7.6.33");
 
-            return (winHostVersion.CompareTo(protocolVersion) >= 0) ? true : false;
+            return winHostVersion.CompareTo(protocolVersion) >= 0;
         }
 
         private bool IsFTConnectionTypeLAN(string hostPublicIP, string hostLocalIP, string machineOS)

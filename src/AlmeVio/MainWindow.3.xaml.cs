@@ -32,7 +32,7 @@ namespace AlmeVio
     {
         private string WaitTimeErrorMsg;
         private int ViewerSideRetrySleep = 1000;
-        public AnimationWindow Am;
+        public AnimationWindow objAnimationWindow;
 
         private string GetFTCommandLineParameters(bool isCommandLineViewer, bool isPerformanceViewerFT, string hostMachineID, string hostDesc, string machineOS, string hostVersion, int iHostVersion,
                                                 string hostUserTopic, string hostKey, string hostWinUserName,
@@ -217,7 +217,7 @@ namespace AlmeVio
         {
             /*Condition for host supporting deepintegration for  performance */
             int iHostVersion = 0; int.TryParse(objHostDetails.hostVersion.Replace(".", ""), out iHostVersion);
-            if ((App.CmdLineArgs.host_os == 1.ToString()) && (iHostVersion >= DEEPINTEGRATION_WINDOWS_VERSIONSUPPORT))
+            if ((App.CmdLineArgs.host_os == Windows.ToString()) && (iHostVersion >= DEEPINTEGRATION_WINDOWS_VERSIONSUPPORT))
             {    Log.WriteErrorLog("IsDeepIntegration = true");
                 return true;
             }
@@ -645,7 +645,7 @@ namespace AlmeVio
             string sEnabRRecording = App.userComputerSettingsPerf.session_recording == "0" ? "0" : "1";
             string sEnabHideTray = App.userComputerSettingsPerf.hide_tray == "1" ? "1" : "0";
             string sEnabSysAuth = App.userComputerSettingsPerf.sys_auth == "1" ? "1" : "0";
-            bool bAdvFTUpdate = App.userComputerSettingsPerf.file_transfer == "0" ? false : true;
+            bool bAdvFTUpdate = App.userComputerSettingsPerf.file_transfer != "0";
             //Find corresponding machine id session,only if there exist apply changes, shows user web settings are affected only in latest codeengine connection.
             CodeEngineConnectionDetails objCodeEngineConnectionToFind = GetCodeEngineConnectionDetailsFromList(objHostDetails.macId);
             if (objCodeEngineConnectionToFind  != null)
@@ -683,7 +683,7 @@ namespace AlmeVio
                 {
                     this.Dispatcher.Invoke(() =>
                      {
-                         Am.Hide();
+                         objAnimationWindow.Hide();
                      });
 
                     bool isWaitTimer = false;
@@ -725,7 +725,7 @@ namespace AlmeVio
                         errorMsg = "Invalid personal key";
                     }
 
-                    String[] arrHostAuthenticati = new String[4];//Four Values ,Personal Key, windows username,pass and IsStored?.
+                    String[] arrHostAuthentication = new String[4];//Four Values ,Personal Key, windows username,pass and IsStored?.
 
                     string hostKey = string.Empty;
                     string hostWinUserName = string.Empty;
@@ -733,19 +733,19 @@ namespace AlmeVio
 
                     if (string.IsNullOrEmpty(errorMsg))
                     {
-                        arrHostAuthenticati = VerifyStoredCred(App.HostDescription, sIsKeySet, sIsWinAuthSet);
+                        arrHostAuthentication = VerifyStoredCred(App.HostDescription, sIsKeySet, sIsWinAuthSet);
                     }
 
-                    hostKey = arrHostAuthenticati[0];
-                    hostWinUserName = arrHostAuthenticati[1];
-                    hostWinPassword = arrHostAuthenticati[2];
+                    hostKey = arrHostAuthentication[0];
+                    hostWinUserName = arrHostAuthentication[1];
+                    hostWinPassword = arrHostAuthentication[2];
                     string isPopupOption = string.Empty;
 
                     if (sIsKeySet.Equals("1") && sIsWinAuthSet.Equals("1") && string.IsNullOrEmpty(hostKey)
                         && string.IsNullOrEmpty(hostWinUserName) && string.IsNullOrEmpty(hostWinPassword))
                     {
                         isPopupOption = "2";
-                        hp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
+                        objHostKeyPopUp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
 
                         if (isWaitTimer)
                         {
@@ -753,22 +753,22 @@ namespace AlmeVio
                             InitializeErrorMsgTimer(isWaitTimer);
                         }
 
-                        hp.ShowDialog();
-                        if (hp.DialogResult.Value)
+                        objHostKeyPopUp.ShowDialog();
+                        if (objHostKeyPopUp.DialogResult.Value)
                         {
-                            arrHostAuthenticati[0] = hp.NewHostKey;
-                            arrHostAuthenticati[1] = hp.NewWinUser;
-                            arrHostAuthenticati[2] = hp.NewWinPass;
-                            if (hp.isKeySet)
-                                arrHostAuthenticati[3] = "true";
+                            arrHostAuthentication[0] = objHostKeyPopUp.NewHostKey;
+                            arrHostAuthentication[1] = objHostKeyPopUp.NewWinUser;
+                            arrHostAuthentication[2] = objHostKeyPopUp.NewWinPass;
+                            if (objHostKeyPopUp.isKeySet)
+                                arrHostAuthentication[3] = "true";
                             else
-                                arrHostAuthenticati[3] = "false";
+                                arrHostAuthentication[3] = "false";
                         }
                     }
                     else if (sIsKeySet.Equals("1") && string.IsNullOrEmpty(hostKey) && sIsWinAuthSet.Equals("0"))
                     {
                         isPopupOption = "1";
-                        hp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
+                        objHostKeyPopUp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
 
                         if (isWaitTimer)
                         {
@@ -776,22 +776,22 @@ namespace AlmeVio
                             InitializeErrorMsgTimer(isWaitTimer);
                         }
 
-                        hp.ShowDialog();
-                        if (hp.DialogResult.Value)
+                        objHostKeyPopUp.ShowDialog();
+                        if (objHostKeyPopUp.DialogResult.Value)
                         {
-                            arrHostAuthenticati[0] = hp.NewHostKey;
-                            arrHostAuthenticati[1] = hp.NewWinUser;
-                            arrHostAuthenticati[2] = hp.NewWinPass;
-                            if (hp.isKeySet)
-                                arrHostAuthenticati[3] = "true";
+                            arrHostAuthentication[0] = objHostKeyPopUp.NewHostKey;
+                            arrHostAuthentication[1] = objHostKeyPopUp.NewWinUser;
+                            arrHostAuthentication[2] = objHostKeyPopUp.NewWinPass;
+                            if (objHostKeyPopUp.isKeySet)
+                                arrHostAuthentication[3] = "true";
                             else
-                                arrHostAuthenticati[3] = "false";
+                                arrHostAuthentication[3] = "false";
                         }
                     }
                     else if (sIsWinAuthSet.Equals("1") && string.IsNullOrEmpty(hostWinUserName) && string.IsNullOrEmpty(hostWinPassword) && sIsKeySet.Equals("0"))
                     {
                         isPopupOption = "0";
-                        hp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
+                        objHostKeyPopUp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
 
                         if (isWaitTimer)
                         {
@@ -799,16 +799,16 @@ namespace AlmeVio
                             InitializeErrorMsgTimer(isWaitTimer);
                         }
 
-                        hp.ShowDialog();
-                        if (hp.DialogResult.Value)
+                        objHostKeyPopUp.ShowDialog();
+                        if (objHostKeyPopUp.DialogResult.Value)
                         {
-                            arrHostAuthenticati[0] = hp.NewHostKey;
-                            arrHostAuthenticati[1] = hp.NewWinUser;
-                            arrHostAuthenticati[2] = hp.NewWinPass;
-                            if (hp.isKeySet)
-                                arrHostAuthenticati[3] = "true";
+                            arrHostAuthentication[0] = objHostKeyPopUp.NewHostKey;
+                            arrHostAuthentication[1] = objHostKeyPopUp.NewWinUser;
+                            arrHostAuthentication[2] = objHostKeyPopUp.NewWinPass;
+                            if (objHostKeyPopUp.isKeySet)
+                                arrHostAuthentication[3] = "true";
                             else
-                                arrHostAuthenticati[3] = "false";
+                                arrHostAuthentication[3] = "false";
                         }
 
                     }
@@ -827,7 +827,7 @@ namespace AlmeVio
                             isPopupOption = "0";
                         }
 
-                        hp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
+                        objHostKeyPopUp = new ZaldaRio.HostKeyPopUp(App.HostDescription, errorMsg, isPopupOption, App.IsHostOSSet);
 
                         if (isWaitTimer)
                         {
@@ -835,23 +835,23 @@ namespace AlmeVio
                             InitializeErrorMsgTimer(isWaitTimer);
                         }
 
-                        hp.ShowDialog();
-                        if (hp.DialogResult.Value)
+                        objHostKeyPopUp.ShowDialog();
+                        if (objHostKeyPopUp.DialogResult.Value)
                         {
-                            arrHostAuthenticati[0] = hp.NewHostKey;
-                            arrHostAuthenticati[1] = hp.NewWinUser;
-                            arrHostAuthenticati[2] = hp.NewWinPass;
-                            if (hp.isKeySet)
-                                arrHostAuthenticati[3] = "true";
+                            arrHostAuthentication[0] = objHostKeyPopUp.NewHostKey;
+                            arrHostAuthentication[1] = objHostKeyPopUp.NewWinUser;
+                            arrHostAuthentication[2] = objHostKeyPopUp.NewWinPass;
+                            if (objHostKeyPopUp.isKeySet)
+                                arrHostAuthentication[3] = "true";
                             else
-                                arrHostAuthenticati[3] = "false";
+                                arrHostAuthentication[3] = "false";
                         }
                     }
 
-                    this.hostAuthenticationCredentials.IsHostAuthenticationRemembered = (arrHostAuthenticati[3] == "true") ? true : false;
-                    this.hostAuthenticationCredentials.HostProfilePasswordEntered = arrHostAuthenticati[2];
-                    this.hostAuthenticationCredentials.HostPersonalKeyEntered = arrHostAuthenticati[0];
-                    this.hostAuthenticationCredentials.HostProfileUsernameEntered = arrHostAuthenticati[1];
+                    this.hostAuthenticationCredentials.IsHostAuthenticationRemembered = arrHostAuthentication[3] == "true";
+                    this.hostAuthenticationCredentials.HostProfilePasswordEntered = arrHostAuthentication[2];
+                    this.hostAuthenticationCredentials.HostPersonalKeyEntered = arrHostAuthentication[0];
+                    this.hostAuthenticationCredentials.HostProfileUsernameEntered = arrHostAuthentication[1];
 
                     BroadCastMessageToPerformanceHost();
                 }
@@ -868,21 +868,21 @@ namespace AlmeVio
             if (WaitTime == 0)
             {
                 InitializeErrorMsgTimer(false);
-                if (hp != null)
+                if (objHostKeyPopUp != null)
                 {
-                    hp.Error.Text = string.Empty;
-                    hp.HostAuthenticationButtonOK.IsEnabled = true;
-                    hp.HostAuthenticationButtonOK.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#0071BC"));
+                    objHostKeyPopUp.Error.Text = string.Empty;
+                    objHostKeyPopUp.HostAuthenticationButtonOK.IsEnabled = true;
+                    objHostKeyPopUp.HostAuthenticationButtonOK.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#0071BC"));
                 }
             }
             else
             {
                 string strTime = GetBlockTimeErrorMessage();
-                if (hp != null)
+                if (objHostKeyPopUp != null)
                 {
-                    hp.Error.Text = strTime;
-                    hp.HostAuthenticationButtonOK.IsEnabled = false;
-                    hp.HostAuthenticationButtonOK.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray);
+                    objHostKeyPopUp.Error.Text = strTime;
+                    objHostKeyPopUp.HostAuthenticationButtonOK.IsEnabled = false;
+                    objHostKeyPopUp.HostAuthenticationButtonOK.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray);
                 }
             }
         }
@@ -995,7 +995,7 @@ namespace AlmeVio
                 CreateCodecEngineWaitResponseTimer();
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    Am.Show();
+                    objAnimationWindow.Show();
                 });
 
             }
@@ -1021,7 +1021,7 @@ namespace AlmeVio
         {
             /*Condition for host supporting deepintegration for  performance */
             int iHostVersion = 0; int.TryParse(objHostDetails.hostVersion.Replace(".", ""), out iHostVersion);
-            if (App.CmdLineArgs.host_os == Windows.ToString() && iHostVersion >= 7691)
+            if (App.CmdLineArgs.host_os == Windows.ToString() && iHostVersion >= PredefinedElements.PERFORMANCE_HOST_SERVICE_DEEPINTEGRATION_WIN_VERSIONSUPPORT)
             {
                 return true;
             }

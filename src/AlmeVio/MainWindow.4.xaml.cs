@@ -1,6 +1,5 @@
 using CalvaBexAppLauncher;
 using ZaldaRio;
-using VersionInfo = System.Version;
 using System;
 using System.CodeDom.Compiler;
 using System.Collections.Concurrent;
@@ -141,7 +140,7 @@ namespace AlmeVio
             {
                 if (App.CmdLineArgs.host_os == "1")
                 {
-                    blSupportedVersion = IsLatestRemoteVersion(new VersionInfo(strRemoteVersion));
+                    blSupportedVersion = IsLatestRemoteVersion(new Version(strRemoteVersion));
                 }
             }
 
@@ -153,9 +152,9 @@ namespace AlmeVio
             return personalKeyEncrypted;
         }
 
-        public bool IsLatestRemoteVersion(VersionInfo remoteVersion)
+        public bool IsLatestRemoteVersion(Version remoteVersion)
         {
-            VersionInfo vMinWinHost = new VersionInfo(1, 0, 229, 0);
+            Version vMinWinHost = new Version(1, 0, 229, 0);
 
             return remoteVersion > vMinWinHost;
         }
@@ -264,22 +263,22 @@ namespace AlmeVio
 
             switch (HostOS)
             {
-                case 1:
+                case Windows:
                     remoteOS = 0;
                     break;
-                case 2:
+                case Mac:
                     remoteOS = 1;
                     break;
-                case 5:
+                case IOS:
                     remoteOS = 2;
                     break;
-                case 4:
+                case Android:
                     remoteOS = 3;
                     break;
-                case 7:
+                case Web:
                     remoteOS = 4;
                     break;
-                case 6:
+                case Linux:
                     remoteOS = 5;
                     break;
                 default:
@@ -616,7 +615,7 @@ namespace AlmeVio
                         Log.WriteErrorLog("host is old, schedule access doesn't support");
                         System.Windows.Application.Current.Dispatcher.Invoke((System.Action)(() =>
                         {
-                            Am.Hide();
+                            objAnimationWindow.Hide();
                             RPCMessageBox dialog = new RPCMessageBox(this, true, MessageBoxOperationType.SchedulerOldHost);
 
                             var strTextContent = string.Format(ZaldaRio.Properties.strings.Scheduled_Remote_Notice, "CalvaBex");
@@ -729,7 +728,7 @@ namespace AlmeVio
                 int.TryParse(App.CmdLineArgs.host_os, out int intOSType);
                 int.TryParse(objHostDetails.hostVersion.Replace(".", ""), out int intVersion);
                 // ReSharper disable once PossibleNullReferenceException
-                if ((intOSType == 1 && intVersion >= 7691) || (intOSType == 2 && intVersion >= 7738) || (intOSType == 6 && intVersion >= 5102))
+                if ((intOSType == Windows && intVersion >= PredefinedElements.WindowsHostSchedulerVersion) || (intOSType == Mac && intVersion >= PredefinedElements.MacHostSchedulerVersion) || (intOSType == Linux && intVersion >= PredefinedElements.LinuxHostSchedulerVersion))
                 {
                     return true;
                 }

@@ -369,7 +369,7 @@ namespace AlmeVio
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteErrorLog("Event10332Handle exception: " + ex.ToString());
+                        Log.WriteErrorLog("Event1033Handle exception: " + ex.ToString());
                     }
                 }
                 #endregion
@@ -482,7 +482,7 @@ namespace AlmeVio
                                         {
                                             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                                             {
-                                                Am.Hide();
+                                                objAnimationWindow.Hide();
                                                 RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                                 { txtMessage = { Text = ZaldaRio.Properties.strings.Strings_ConnAlreadyRun } };
                                                 msgbox.ShowDialog();
@@ -502,7 +502,7 @@ namespace AlmeVio
                         // Max Limit change
                         if (App._Flag5 != null && App._Flag5 == "10")
                         {
-                            Am.Hide();
+                            objAnimationWindow.Hide();
                             RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                             {
                                 Width = 320,
@@ -559,7 +559,7 @@ namespace AlmeVio
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
-                        Am.Hide();
+                        objAnimationWindow.Hide();
                     }));
                 }
                 if (!IsConnectToCoreViewerPipe)
@@ -636,7 +636,7 @@ namespace AlmeVio
                                     {
                                         System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                                         {
-                                            Am.Hide();
+                                            objAnimationWindow.Hide();
                                             RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                             { txtMessage = { Text = ZaldaRio.Properties.strings.String_TooManyFailedAttempts + " " + TimeSpan.FromSeconds(iValue).ToString() + "s" } };
                                             msgbox.ShowDialog();
@@ -645,7 +645,7 @@ namespace AlmeVio
                                 }
                                 else
                                 {
-                                    Am.Hide();
+                                    objAnimationWindow.Hide();
                                     RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                     { txtMessage = { Text = ZaldaRio.Properties.strings.String_InvalidKeyTryAfter2Minutes } };
                                     msgbox.ShowDialog();
@@ -668,7 +668,7 @@ namespace AlmeVio
                                 int iValue = 0;
                                 int.TryParse(SMsecvalue, out iValue);
                                 string SRetrieveValue = ZaldaRio.Properties.strings.String_TooManyFailedAttempts + " " + TimeSpan.FromSeconds(iValue).ToString() + "s";
-                                Am.Hide();
+                                objAnimationWindow.Hide();
                                 RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                 { txtMessage = { Text = ZaldaRio.Properties.strings.String_InvalidUSerOrPass } };
                                 msgbox.ShowDialog();
@@ -695,7 +695,7 @@ namespace AlmeVio
                                     BlockTime(iValue, hostdesc);
                                     if (iValue > 0)
                                     {
-                                        Am.Hide();
+                                        objAnimationWindow.Hide();
                                         RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                         { txtMessage = { Text = ZaldaRio.Properties.strings.String_TooManyFailedAttempts + " " + TimeSpan.FromSeconds(iValue).ToString() + "s" } };
                                         msgbox.ShowDialog();
@@ -703,7 +703,7 @@ namespace AlmeVio
                                 }
                                 else
                                 {
-                                    Am.Hide();
+                                    objAnimationWindow.Hide();
                                     RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                     { txtMessage = { Text = ZaldaRio.Properties.strings.String_UnableToConnect } };
                                     msgbox.ShowDialog();
@@ -733,7 +733,7 @@ namespace AlmeVio
                                     BlockTime(iValue, hostdesc);
                                     if (iValue > 0)
                                     {
-                                        Am.Hide();
+                                        objAnimationWindow.Hide();
                                         RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                         { txtMessage = { Text = ZaldaRio.Properties.strings.String_TooManyFailedAttempts + " " + TimeSpan.FromSeconds(iValue).ToString() + "s" } };
                                         msgbox.ShowDialog();
@@ -741,7 +741,7 @@ namespace AlmeVio
                                 }
                                 else
                                 {
-                                    Am.Hide();
+                                    objAnimationWindow.Hide();
                                     RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None)
                                     { txtMessage = { Text = ZaldaRio.Properties.strings.String_FailedAttemptsTryAgain } };
                                     msgbox.ShowDialog();
@@ -872,7 +872,7 @@ namespace AlmeVio
                 }
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    Am.Hide();
+                    objAnimationWindow.Hide();
                     RPCMessageBox msgbox = new RPCMessageBox(this, true, MessageBoxOperationType.None);
 
                     msgbox.txtMessage.Text = ZaldaRio.Properties.strings.String_ConnFailedRemoteRefused;

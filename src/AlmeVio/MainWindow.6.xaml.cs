@@ -542,7 +542,7 @@ namespace AlmeVio
                                     Log.WriteErrorLog("Hostdescription: " + App.HostDescription.ToString());
                                     if (sTempHostDesc == App.HostDescription.ToString())
                                     {
-                                        System.Windows.Application.Current.Dispatcher.Invoke(() => { Am.Hide(); });
+                                        System.Windows.Application.Current.Dispatcher.Invoke(() => { objAnimationWindow.Hide(); });
 
                                         RPCMessageBox objMsgBox = new RPCMessageBox(this, true, MessageBoxOperationType.None);
                                         objMsgBox.txtMessage.Text = strings.Strings_ConnAlreadyRun;
@@ -564,7 +564,7 @@ namespace AlmeVio
                 }
                 #endregion
 
-                this.Dispatcher.Invoke(() => { Am.Show(); });
+                this.Dispatcher.Invoke(() => { objAnimationWindow.Show(); });
 
                 Log.WriteErrorLog("RPC - before CreateCustomProtocol");
 
@@ -691,7 +691,7 @@ namespace AlmeVio
                 if (App.IsHostKeySet.Equals("1") || App.IsWinAuthSet.Equals("1"))
                 {
                     Log.WriteErrorLog("Enter Classic Host Authentication process");
-                    System.Windows.Application.Current.Dispatcher.Invoke(() => { Am.Hide(); });
+                    System.Windows.Application.Current.Dispatcher.Invoke(() => { objAnimationWindow.Hide(); });
 
                     //enter into host personal key or/and os key entering process
                     bool hkEntered = false;
@@ -837,7 +837,7 @@ namespace AlmeVio
                     filePath.Write("ispkdefault", "true", Base64Decode(App.MachineId));
                 }
 
-                System.Windows.Application.Current.Dispatcher.Invoke(() => { Am.Show(); });
+                System.Windows.Application.Current.Dispatcher.Invoke(() => { objAnimationWindow.Show(); });
 
 
                 Thread thd = new Thread(WorkThreadFunction);

@@ -50,11 +50,11 @@ namespace AlmeVio
             }
 
             objHostDetails = GetHostDetails(App.CmdLineArgs);
-            Am = new AnimationWindow { objWindow = this };
+            objAnimationWindow = new AnimationWindow { objWindow = this };
             IsConnectToCoreViewerPipe = CheckForConnectToCoreViewerPipe();
             CreatePerformanceViewerSettingsJsonFile();
             SyncJsonAndXmlCredentials();
-            Am.Show();
+            objAnimationWindow.Show();
 
             Thread startThread = new Thread(() =>
             {

@@ -290,7 +290,7 @@ namespace AlmeVio
                     {
                         Log.WriteErrorLog("Classic Whiteboard Launched from codec Engine");
                         SendWhiteBoardStartMessageToRPCHost();
-                        StartConnectionTimer(ResponseFromHostMessageTo.WhiteBoard, objHostDetails.macId, 15000);
+                        StartConnectionTimer(ResponseFromHostMessageTo.WhiteBoard, objHostDetails.macId, PredefinedElements.RPC_HOST_STATE_TIME_OUT);
                         break;
                     }
                 case CodeEngineConnectionProgressStatus.ShowSessionStartNotification:
@@ -335,7 +335,7 @@ namespace AlmeVio
 
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                Am.Hide();
+                                objAnimationWindow.Hide();
                             });
                         }
 
@@ -577,14 +577,14 @@ namespace AlmeVio
             string viewerToken = App.CmdLineArgs.viewerAccessToken; //Proxy Topic            
 
             string loggedinUser = App.CmdLineArgs.webLoginUser;
-            bool isAutoLogin = (App.IsWinAuthSet == "1") ? true : false;
+            bool isAutoLogin = App.IsWinAuthSet == "1";
             bool isAutoRecording = false;
             string videoRecordingPathStr = string.Empty;
 
             if ((iniObj.Read("Username", "DesktopIconClick") == loggedinUser) &&
                     (iniObj.Read("Login", "DesktopIconClick") == "true"))
             {
-                isAutoRecording = (iniObj.Read("RecordingAutomatically", loggedinUser) == "1") ? true : false;
+                isAutoRecording = iniObj.Read("RecordingAutomatically", loggedinUser) == "1";
                 videoRecordingPathStr = GetViewerRecordingPath(loggedinUser);
                 Log.WriteErrorLog("App Launcher and Suite LoggedIn users are same");
             }
@@ -631,9 +631,9 @@ namespace AlmeVio
             }
             else
             {
-                enableRestart = App.userComputerSettingsPerf.remote_reboot == "1" ? true : false;
-                enableRemotePrint = App.userComputerSettingsPerf.remote_print == "1" ? true : false;
-                enableRecording = App.userComputerSettingsPerf.session_recording == "1" ? true : false;
+                enableRestart = App.userComputerSettingsPerf.remote_reboot == "1";
+                enableRemotePrint = App.userComputerSettingsPerf.remote_print == "1";
+                enableRecording = App.userComputerSettingsPerf.session_recording == "1";
 
                 bool isFileTransferEnabled = App.userComputerSettingsPerf.file_transfer == "1";
                 enableFileTransfer = GetEnableFileTransferModeValue(performanceHostDeatilsObj.policyUniqueId, performanceHostDeatilsObj.enableFT, isFileTransferEnabled);

@@ -65,7 +65,7 @@ namespace AlmeVio
         public const int DEEPINTEGRATION_WINDOWS_VERSIONSUPPORT = 7689;
         public Process CodecProcess = null;
         DispatcherTimer ErrorMsgUpdateTimer = null;
-        public HostKeyPopUp hp;
+        public HostKeyPopUp objHostKeyPopUp;
 
         int WaitTime = 30;
         RPCMessageBox msgboxFileTransferError;
@@ -205,7 +205,7 @@ namespace AlmeVio
                     case CoreViewerPipeMsg.LaunchClassicChat:
                         Log.WriteErrorLog("LaunchClassicChat Started.");
                         SendChatStartMessageToRPCHost();
-                        StartConnectionTimer(ResponseFromHostMessageTo.Chat, objHostDetails.macId, 15000);
+                        StartConnectionTimer(ResponseFromHostMessageTo.Chat, objHostDetails.macId, PredefinedElements.RPC_HOST_STATE_TIME_OUT);
                         break;
 
                     case CoreViewerPipeMsg.ShowWhiteBoardPopup:

@@ -17,7 +17,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using WebSocketSharp;
-using RPCWS = System.Timers;
 
 namespace AlmeVio
 {
@@ -130,7 +129,7 @@ namespace AlmeVio
                                         break;
                                     app.Dispatcher.Invoke(() =>
                                     {
-                                        Am.Hide();
+                                        objAnimationWindow.Hide();
                                         CalvaBexAppLauncher.RPCMessageBox msgboxUnableToConnect = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.UnableToConnect)
                                         {
                                             txtMessage =
@@ -727,7 +726,7 @@ namespace AlmeVio
                                 {
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
-                                        Am.Hide();
+                                        objAnimationWindow.Hide();
                                     });
                                 }
                                 App.IsPerformancePipeConnectionSuccess = true;

@@ -676,7 +676,7 @@ namespace AlmeVio
                                         {
                                             Application.Current.Dispatcher.Invoke(new Action(delegate
                                             {
-                                                Am.Hide();
+                                                objAnimationWindow.Hide();
                                                 CalvaBexAppLauncher.RPCMessageBox msg = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.None);
                                                 msg.txtMessage.Text = ZaldaRio.Properties.strings.Strings_ConnAlreadyRun;
                                                 msg.ShowDialog();
@@ -698,7 +698,7 @@ namespace AlmeVio
                             }
                             if (App._Flag5 != null && App._Flag5 == "10")
                             {
-                                Am.Hide();
+                                objAnimationWindow.Hide();
                                 CalvaBexAppLauncher.RPCMessageBox msg = new CalvaBexAppLauncher.RPCMessageBox(this, true, MessageBoxOperationType.None);
                                 msg.Width = 320;
                                 msg.Height = 160;
@@ -1026,7 +1026,7 @@ namespace AlmeVio
             }
             catch (Exception ex)
             {
-                Log.WriteErrorLog("E @ Fiag12 parsing [" + ex.ToString() + "][" + App.CmdLineArgs.flag12 + "]");
+                Log.WriteErrorLog("E @ Flag12 parsing [" + ex.ToString() + "][" + App.CmdLineArgs.flag12 + "]");
             }
         }
     }

@@ -24,9 +24,9 @@ namespace CalvaBexAppLauncher
             InitializeComponent();
             objmainWindow = obj;
             isCanExit = canExit;
-            if(objmainWindow.Am != null)
+            if(objmainWindow.objAnimationWindow != null)
             {
-                objmainWindow.Am.Hide();
+                objmainWindow.objAnimationWindow.Hide();
             }
             MsgOperationType = operationType;
 
@@ -92,7 +92,7 @@ namespace CalvaBexAppLauncher
                     if (App.bLaunchedClassicCoreViewer)
                     {
                         Log.WriteErrorLog("ClassicCoreViewer CancelMessageTo.");
-                        objmainWindow.Am.CancelMessageTo();
+                        objmainWindow.objAnimationWindow.CancelMessageTo();
                         if (App.viewerProcess != null)
                         {
                             Log.WriteErrorLog("Classic CoreViewer killed pid=" + App.viewerProcess.Id.ToString());
