@@ -284,14 +284,14 @@ namespace AlmeVio
                 hostLoggInStateMessageTo.to_machine_id = hostMachineID;
                 hostLoggInStateMessageTo.to_username = GetProxyTopic();
 
-                int ProcessId;
-                Int32.TryParse(App.CmdLineArgs.host_os, out ProcessId);
+                int hostOS;
+                Int32.TryParse(App.CmdLineArgs.host_os, out hostOS);
                 // to check latest host yes or not
                 int VersionNumber;
                 Int32.TryParse(this.objHostDetails.hostVersion.Replace(".", ""), out VersionNumber);
 
                 HostLoggInStateMessageToDetails hostLoggInStateMessageToDetails = new HostLoggInStateMessageToDetails();
-                hostLoggInStateMessageToDetails.type = GetHostStateTypeToSendHost(ProcessId, VersionNumber);
+                hostLoggInStateMessageToDetails.type = GetHostStateTypeToSendHost(hostOS, VersionNumber);
                 hostLoggInStateMessageToDetails.operation = "file_transfer";
                 hostLoggInStateMessageToDetails.connection_type = isPerformanceViewerFT ? "2" : "1";
                 hostLoggInStateMessageTo.message_details = hostLoggInStateMessageToDetails;
@@ -433,13 +433,13 @@ namespace AlmeVio
                 objInifIle.Write("HostOSDetails", hostOSVersion, hostMachineID);
                 objInifIle.Write("FTHostIPAddress", hostLocalIP, hostMachineID);
 
-                int ProcessId;
-                Int32.TryParse(machineOS, out ProcessId);
-                int VersionNumber11;
+                int hostOS;
+                Int32.TryParse(machineOS, out hostOS);
+                int hostVersionNumber;
 
-                Int32.TryParse(this.objHostDetails.hostVersion.Replace(".", ""), out VersionNumber11);
+                Int32.TryParse(this.objHostDetails.hostVersion.Replace(".", ""), out hostVersionNumber);
 
-                if (VersionCheckForServicePerformanceMsgToSupport(ProcessId, VersionNumber11))
+                if (VersionCheckForServicePerformanceMsgToSupport(hostOS, hostVersionNumber))
                 {
                     isLANConnection = false;
                 }
@@ -450,7 +450,7 @@ namespace AlmeVio
 
                 cmdLine = GetFTCommandLineParameters(false, true, hostMachineID, hostMachinename, machineOS, hostVersion, VersionNumber, proxyTopic, "", "", "", hostPublicIP, hostLocalIP, viewerAccessToken, hostBrokerServer, isLANConnection);
 
-                bool HostConfigConnectMessageVersionSupport = VersionCheckForHostGetHostStateSupport(ProcessId, VersionNumber11);
+                bool HostConfigConnectMessageVersionSupport = VersionCheckForHostGetHostStateSupport(hostOS, hostVersionNumber);
                 if (canSendMessageTo && HostConfigConnectMessageVersionSupport)
                 {
                     this.SendMessageToHost(isLANConnection);
@@ -623,7 +623,7 @@ namespace AlmeVio
                 planDesc = planDesc.ToLower();
             }
 
-            Int32.TryParse(this.objHostDetails.host_os.Replace(".", ""), out int ProcessId);
+            Int32.TryParse(this.objHostDetails.host_os.Replace(".", ""), out int hostOS);
 
             //publicIp
             string strIp = objIniFile.Read("IP", RPC_INI_SEC_GEN);
@@ -631,16 +631,15 @@ namespace AlmeVio
             string strFirstName = objIniFile.Read("FirstName", RPC_INI_SEC_GEN);
             string localIP = GetLocalIPAddress();
             string reconnect = "0";
-            string winAutoLogon = "0";
 
-            bool hostVersionSupportForUnicode = VersionCheckForUnicodeSupport(ProcessId, this.objHostDetails.hostVersion, this.objHostDetails.hostOSVersion);
+            bool hostVersionSupportForUnicode = VersionCheckForUnicodeSupport(hostOS, this.objHostDetails.hostVersion, this.objHostDetails.hostOSVersion);
             string myMacId = GetMACAddress(string.Empty);
 
             string hostOSUser = App.hostOSUser;
             string hostOSPass = App.hostOSPass;
             string unicodeCheckVal = "0";
 
-            if (VersionCheckForManyToOne(ProcessId, this.objHostDetails.hostVersion, this.objHostDetails.hostOSVersion))
+            if (VersionCheckForManyToOne(hostOS, this.objHostDetails.hostVersion, this.objHostDetails.hostOSVersion))
                 unicodeCheckVal = "2";
             else if (hostVersionSupportForUnicode)
                 unicodeCheckVal = "1";
@@ -672,11 +671,11 @@ namespace AlmeVio
                 ftMessageToDetails.unicode = unicodeCheckVal;
                 ftMessageToDetails.viewer_u_desc = myMacId;
             }
-            else if (VersionCheckForAllowDeny(ProcessId, this.objHostDetails.hostVersion))
+            else if (VersionCheckForAllowDeny(hostOS, this.objHostDetails.hostVersion))
             {
                 ftMessageToDetails.allow_deny = "1";
 
-                if ((this.objHostDetails.host_os != "2") || VersionCheckForSessionId(ProcessId, this.objHostDetails.hostVersion))
+                if ((this.objHostDetails.host_os != "2") || VersionCheckForSessionId(hostOS, this.objHostDetails.hostVersion))
                 {
                     ftMessageToDetails.localip = localIP;
                     ftMessageToDetails.ip = strIp;

@@ -46,11 +46,6 @@ namespace AlmeVio
                 enableFT = "1";
                 enableRemotePrint = "1";
 
-                if (App.CmdLineArgs.sys_auth == "1")
-                {
-                    bool blEnableAuth = true;
-                }
-
                 string strUserTypeInfo = App.userTypeInfoPerf.userType;
                 if (!string.IsNullOrEmpty(strUserTypeInfo) && strUserTypeInfo.ToLower() == "sub user")
                 {
