@@ -1712,15 +1712,15 @@ namespace AlmeVio
         {
             try
             {
-                string strCmdLiCmdLine = ExtractCommandLineFromWin32(process);
+                string commandLine = ExtractCommandLineFromWin32(process);
 
-                strCmdLiCmdLine = strCmdLiCmdLine.Replace(strMadulename, "");
-                strCmdLiCmdLine = strCmdLiCmdLine.Replace(Filename, "");
-                strCmdLiCmdLine = strCmdLiCmdLine.Replace("\"", "").Trim();
+                commandLine = commandLine.Replace(strMadulename, "");
+                commandLine = commandLine.Replace(Filename, "");
+                commandLine = commandLine.Replace("\"", "").Trim();
 
                 Log.WriteErrorLog("cmd read for process " + process.Id);
 
-                return strCmdLiCmdLine.Split(' ');
+                return commandLine.Split(' ');
             }
             catch (Exception ex)
             {

@@ -791,7 +791,7 @@ namespace AlmeVio
 
         public string AESEncrypted(string personalKey)
         {
-            string strPersonalKKey = string.Empty;
+            string strPersonalKey = string.Empty;
             try
             {
                 if (!String.IsNullOrEmpty(personalKey))
@@ -799,25 +799,25 @@ namespace AlmeVio
                     var iniFile = new IniFile("RPCSettings.ini");
                     var keyByteAry = Convert.FromBase64String(iniFile.Read("SeaPerformance", "General Settings"));
                     var _key = System.Text.Encoding.ASCII.GetString(keyByteAry);
-                    CryptLib pyptLib = new CryptLib();
-                    strPersonalKKey = pyptLib.PKencrypt(personalKey, _key, string.Empty);
-                    return strPersonalKKey;
+                    CryptLib cryptLib = new CryptLib();
+                    strPersonalKey = cryptLib.PKencrypt(personalKey, _key, string.Empty);
+                    return strPersonalKey;
                 }
                 else
                 {
-                    return strPersonalKKey;
+                    return strPersonalKey;
                 }
             }
             catch (Exception ex)
             {
                 Log.WriteErrorLog("Exception @ Performance Codec - AESEncrypted [" + ex.Message + "]");
             }
-            return strPersonalKKey;
+            return strPersonalKey;
         }
 
         public string AESDecrypted(string personalKey)
         {
-            string strPersonalKKey = string.Empty;
+            string strPersonalKey = string.Empty;
             try
             {
                 if (!String.IsNullOrEmpty(personalKey))
@@ -825,9 +825,9 @@ namespace AlmeVio
                     var iniFile = new IniFile("RPCSettings.ini");
                     var keyByteAry = Convert.FromBase64String(iniFile.Read("SeaPerformance", "General Settings"));
                     var _key = System.Text.Encoding.ASCII.GetString(keyByteAry);
-                    CryptLib pyptLib = new CryptLib();
-                    strPersonalKKey = pyptLib.PKdecrypt(personalKey, _key, string.Empty);
-                    return strPersonalKKey;
+                    CryptLib cryptLib = new CryptLib();
+                    strPersonalKey = cryptLib.PKdecrypt(personalKey, _key, string.Empty);
+                    return strPersonalKey;
 
                 }
             }
@@ -835,7 +835,7 @@ namespace AlmeVio
             {
                 Log.WriteErrorLog("Exception @ Performance Codec - AESDecrypted [" + ex.Message + "]");
             }
-            return strPersonalKKey;
+            return strPersonalKey;
         }
 
         public void UpdateJsonSettingAccessControlAndFaeture(Features features, Accesscontrolsettings accesscontrol)

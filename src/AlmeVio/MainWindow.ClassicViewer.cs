@@ -57,7 +57,7 @@ namespace AlmeVio
                         {
                             if (value.message != null)
                             {
-                                string values1 = string.Empty;
+                                string userType = string.Empty;
                                 if (!string.IsNullOrEmpty(value.message.user_type_info))
                                 {
                                     try
@@ -75,7 +75,7 @@ namespace AlmeVio
                                         App.userTypeInfoPerf.topic = newUserJson.topic;
                                         App.userTypeInfoPerf.userType = newUserJson.userType;
                                         App.IsUser = false;
-                                        values1 = newUserJson.userType.ToLower();
+                                        userType = newUserJson.userType.ToLower();
                                         if (newUserJson.userType.ToLower() == "user")
                                         {
                                             App.IsUser = true;
@@ -121,7 +121,7 @@ namespace AlmeVio
                                     }
                                     ini.Write("BHS", "1", "WebLauncher");
                                     ini.Write("BRI", "1", "WebLauncher");
-                                    if (values1 == "sub user")
+                                    if (userType == "sub user")
                                     {
                                         if (!string.IsNullOrEmpty(value.message.userComputerSettings.file_transfer))
                                         {
@@ -264,8 +264,7 @@ namespace AlmeVio
                 }
                 #endregion
 
-                IniFile ini1 = new IniFile("Path.INI");
-                ini1 = new IniFile("RPCSettings.ini");
+                IniFile ini1 = new IniFile("RPCSettings.ini");
                 #region[TCP]
 
                 if (strconn.Contains(TCP_CONNECTION))

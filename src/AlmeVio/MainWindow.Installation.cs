@@ -650,9 +650,7 @@ namespace AlmeVio
                         System.Environment.Exit(0);
                     }
                     Log.WriteErrorLog(" Installation Completed - before launching JALVERA");
-                    IniFile AppLauncherTimeStamp = new IniFile("Path.INI");
-
-                    AppLauncherTimeStamp = new IniFile("RPCSettings.ini");
+                    IniFile AppLauncherTimeStamp = new IniFile("RPCSettings.ini");
                     if (!String.IsNullOrEmpty(App.FirstBestproxy))
                     {
                         AppLauncherTimeStamp.Write("WebLauncherFirstBestProxy", App.FirstBestproxy, "JALVERAAppLauncher");

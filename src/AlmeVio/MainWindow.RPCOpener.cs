@@ -583,12 +583,8 @@ namespace AlmeVio
                 Log.WriteErrorLog("RPCInstallationPath : " + App.RPCInstallationPath);
                 Log.WriteErrorLog("ProgramDataPath : " + App.ProgramDataPath);
 
-                IniFile filePath1 = new IniFile("Path.INI");
-                App.ProgramDataPath = filePath1.Read("path", "Path");
-
-
-                IniFile filePath2 = new IniFile("RPCSettings.ini");
-                if (filePath2.Read("RPCType", RPC_INI_SEC_GEN) == "hybrid")
+                IniFile rpcSettings = new IniFile("RPCSettings.ini");
+                if (rpcSettings.Read("RPCType", RPC_INI_SEC_GEN) == "hybrid")
                 {
                     Setupname = "CalvaBex.exe";
                 }
@@ -598,86 +594,83 @@ namespace AlmeVio
                 }
 
                 //Reset this value to "1", everytime we start new process
-                IniFile filePath = new IniFile("Path.INI");
-
-                filePath = new IniFile("RPCSettings.ini");
-                filePath.Write("app_launch", "1", RPC_INI_SEC_GEN);
+                rpcSettings.Write("app_launch", "1", RPC_INI_SEC_GEN);
 
                 //Writing Proxies.
                 if (!string.IsNullOrEmpty(App.FirstBestproxy))
                 {
-                    filePath.Write("WebLauncherFirstBestProxy", App.FirstBestproxy, "RPCAppLauncher");
-                    filePath.Write("WebLauncherSecondBestProxy", App.Secondbestproxy, "RPCAppLauncher");
-                    filePath.Write("WebLauncherThirdBestProxy", App.Thirdbestproxy, "RPCAppLauncher");
-                    filePath.Write("WebLauncherFourthBestProxy", App.Fourthbestproxy, "RPCAppLauncher");
-                    filePath.Write("WebLauncherFifthBestProxy", App.Fifthbestproxy, "RPCAppLauncher");
+                    rpcSettings.Write("WebLauncherFirstBestProxy", App.FirstBestproxy, "RPCAppLauncher");
+                    rpcSettings.Write("WebLauncherSecondBestProxy", App.Secondbestproxy, "RPCAppLauncher");
+                    rpcSettings.Write("WebLauncherThirdBestProxy", App.Thirdbestproxy, "RPCAppLauncher");
+                    rpcSettings.Write("WebLauncherFourthBestProxy", App.Fourthbestproxy, "RPCAppLauncher");
+                    rpcSettings.Write("WebLauncherFifthBestProxy", App.Fifthbestproxy, "RPCAppLauncher");
                 }
                 bool w = false;
                 if (App.isHostDescUnicode)
                 {
-                    filePath.Write("HostBestProxy1", App.FirstBestproxy,
+                    rpcSettings.Write("HostBestProxy1", App.FirstBestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy2", App.Secondbestproxy,
+                    rpcSettings.Write("HostBestProxy2", App.Secondbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy3", App.Thirdbestproxy,
+                    rpcSettings.Write("HostBestProxy3", App.Thirdbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy4", App.Fourthbestproxy,
+                    rpcSettings.Write("HostBestProxy4", App.Fourthbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy5", App.Fifthbestproxy,
+                    rpcSettings.Write("HostBestProxy5", App.Fifthbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
                 }
                 else
                 {
-                    filePath.Write("HostBestProxy1", App.FirstBestproxy,
+                    rpcSettings.Write("HostBestProxy1", App.FirstBestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy2", App.Secondbestproxy,
+                    rpcSettings.Write("HostBestProxy2", App.Secondbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy3", App.Thirdbestproxy,
+                    rpcSettings.Write("HostBestProxy3", App.Thirdbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy4", App.Fourthbestproxy,
+                    rpcSettings.Write("HostBestProxy4", App.Fourthbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
-                    filePath.Write("HostBestProxy5", App.Fifthbestproxy,
+                    rpcSettings.Write("HostBestProxy5", App.Fifthbestproxy,
                                                         Utilities.ConvertToBase64(App.HostDescription, ref w));
                 }
 
                 //Writing Proxies with unique computer identifier
-                filePath.Write("HostBestProxy1", App.FirstBestproxy, Base64Decode(App.MachineId));
-                filePath.Write("HostBestProxy2", App.Secondbestproxy, Base64Decode(App.MachineId));
-                filePath.Write("HostBestProxy3", App.Thirdbestproxy, Base64Decode(App.MachineId));
-                filePath.Write("HostBestProxy4", App.Fourthbestproxy, Base64Decode(App.MachineId));
-                filePath.Write("HostBestProxy5", App.Fifthbestproxy, Base64Decode(App.MachineId));
+                rpcSettings.Write("HostBestProxy1", App.FirstBestproxy, Base64Decode(App.MachineId));
+                rpcSettings.Write("HostBestProxy2", App.Secondbestproxy, Base64Decode(App.MachineId));
+                rpcSettings.Write("HostBestProxy3", App.Thirdbestproxy, Base64Decode(App.MachineId));
+                rpcSettings.Write("HostBestProxy4", App.Fourthbestproxy, Base64Decode(App.MachineId));
+                rpcSettings.Write("HostBestProxy5", App.Fifthbestproxy, Base64Decode(App.MachineId));
 
                 if (App.isHostDescUnicode)
                 {
                     bool isUnicode = false;
-                    filePath.Write("TokenOwner", Base64Decode(App.username),
+                    rpcSettings.Write("TokenOwner", Base64Decode(App.username),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("HostOS", App.IsHostOSSet.ToString(),
+                    rpcSettings.Write("HostOS", App.IsHostOSSet.ToString(),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("HostVersion", App.HostVersion,
+                    rpcSettings.Write("HostVersion", App.HostVersion,
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
                 }
                 else
                 {
                     bool isUnicode = false;
-                    filePath.Write("TokenOwner", Base64Decode(App.username),
+                    rpcSettings.Write("TokenOwner", Base64Decode(App.username),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("HostOS", App.IsHostOSSet.ToString(),
+                    rpcSettings.Write("HostOS", App.IsHostOSSet.ToString(),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("TokenOwner", Base64Decode(App.username),
+                    rpcSettings.Write("TokenOwner", Base64Decode(App.username),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("HostOS", App.IsHostOSSet.ToString(),
+                    rpcSettings.Write("HostOS", App.IsHostOSSet.ToString(),
                                                     Utilities.ConvertToBase64(App.HostDescription, ref isUnicode));
-                    filePath.Write("HostVersion", App.HostVersion, (App.HostDescription));
+                    rpcSettings.Write("HostVersion", App.HostVersion, (App.HostDescription));
                 }
 
                 //Write the global timeout settings
-                filePath.Write("Inactivity", App._InactivityTimeOut, "RPCAppLauncher");
+                rpcSettings.Write("Inactivity", App._InactivityTimeOut, "RPCAppLauncher");
 
                 //Set EnableLAN information
-                filePath.Write("EnableLan", "1", "Network Settings");
+                rpcSettings.Write("EnableLan", "1", "Network Settings");
                 //Set User TopicId to Identify Connected User. 
-                filePath.Write("userTopicID", App.username, "WebLauncher");
+                rpcSettings.Write("userTopicID", App.username, "WebLauncher");
 
 
                 if (!App.bGetUserTypeCalled)
@@ -830,11 +823,11 @@ namespace AlmeVio
                         Environment.Exit(0);
                     }
 
-                    filePath.Write("ispkdefault", "false", Base64Decode(App.MachineId));
+                    rpcSettings.Write("ispkdefault", "false", Base64Decode(App.MachineId));
                 }
                 else
                 {
-                    filePath.Write("ispkdefault", "true", Base64Decode(App.MachineId));
+                    rpcSettings.Write("ispkdefault", "true", Base64Decode(App.MachineId));
                 }
 
                 System.Windows.Application.Current.Dispatcher.Invoke(() => { objAnimationWindow.Show(); });
