@@ -23,7 +23,7 @@ namespace AlmeVio
             try
             {
                 objStreamWriter = new StreamWriter(App.dataPath + "\\CalvaBex\\RPCAppLauncherLogFile.txt", true);
-                objStreamWriter.WriteLine(DateTime.Now.ToString() + ": " + ex.Source.ToString().Trim() + "; " + ex.Message.ToString().Trim());
+                objStreamWriter.WriteLine(DateTime.Now.ToString() + ": " + ex.Source.ToString().Trim() + "; " + ex.Message.Trim());
                 objStreamWriter.Flush();
                 objStreamWriter.Close();
             }

@@ -858,7 +858,7 @@ namespace AlmeVio
             }
             catch (Exception ex)
             {
-                Log.WriteErrorLog("E@verifyHost: " + ex.Message.ToString());
+                Log.WriteErrorLog("E@verifyHost: " + ex.Message);
             }
         }
 

@@ -499,7 +499,7 @@ namespace AlmeVio
             }
             catch (Exception ex)
             {
-                Log.WriteErrorLog("E@GetPerformanceCoreViewerRunningHandle: " + ex.Message.ToString());
+                Log.WriteErrorLog("E@GetPerformanceCoreViewerRunningHandle: " + ex.Message);
             }
             return ptr;
         }
