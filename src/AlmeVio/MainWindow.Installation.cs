@@ -631,14 +631,14 @@ namespace AlmeVio
         {
             try
             {
-                Log.WriteErrorLog(" Downloaded exe path  " + Path.Combine(Path.GetTempPath(), exename));
-                if (File.Exists(Path.Combine(Path.GetTempPath(), exename)))
+                String exe = Path.Combine(Path.GetTempPath(), exename);
+                Log.WriteErrorLog(" Downloaded exe path  " + exe);
+                if (File.Exists(exe))
                 {
                     ProcessStartInfo info = new ProcessStartInfo
                     {
-                        FileName = Path.Combine(Path.GetTempPath(), exename)
+                        FileName = exe
                     };
-                    String exe = Path.Combine(Path.GetTempPath(), exename);
                     info.Arguments = "/SILENT /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /WEB";
                     using (Process setup = Process.Start(info))
                     {
