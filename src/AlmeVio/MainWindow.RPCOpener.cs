@@ -165,10 +165,10 @@ namespace AlmeVio
         {
             Log.WriteErrorLog("Sending MESSAGE_TO to Host");
             string hexIp = "";
-            IniFile filePath = new IniFile("RPCSettings.ini");
+            IniFile rpcSettings = new IniFile("RPCSettings.ini");
 
             Log.WriteErrorLog("RPC Writing PublicIP 1");
-            string storedIP = filePath.Read("IP", RPC_INI_SEC_GEN);
+            string storedIP = rpcSettings.Read("IP", RPC_INI_SEC_GEN);
             if (string.IsNullOrEmpty(storedIP) || storedIP == "1.1.1.1")
             {
                 string iP = GetPublicIP();
@@ -176,8 +176,8 @@ namespace AlmeVio
                 if (!string.IsNullOrEmpty(iP))
                 {
                     Log.WriteErrorLog("RPC Writing PublicIP ");
-                    filePath.Write("IP", iP.Trim('\n'), RPC_INI_SEC_GEN);
-                    hexIp = filePath.Read("IP", RPC_INI_SEC_GEN);
+                    rpcSettings.Write("IP", iP.Trim('\n'), RPC_INI_SEC_GEN);
+                    hexIp = rpcSettings.Read("IP", RPC_INI_SEC_GEN);
                     Log.WriteErrorLog("RPC printing PublicIP " + hexIp);
                 }
                 else
@@ -188,13 +188,13 @@ namespace AlmeVio
                         Log.WriteErrorLog("RPC printing PublicIP 3 " + hexIp);
                         if (!string.IsNullOrEmpty(iP))
                         {
-                            filePath.Write("IP", iP.Trim('\n'), RPC_INI_SEC_GEN);
-                            hexIp = filePath.Read("IP", RPC_INI_SEC_GEN);
+                            rpcSettings.Write("IP", iP.Trim('\n'), RPC_INI_SEC_GEN);
+                            hexIp = rpcSettings.Read("IP", RPC_INI_SEC_GEN);
                         }
                     }
                     catch (Exception)
                     {
-                        filePath.Write("IP", "1.1.1.1", RPC_INI_SEC_GEN);
+                        rpcSettings.Write("IP", "1.1.1.1", RPC_INI_SEC_GEN);
                         hexIp = "1.1.1.1";
 
                     }
@@ -202,7 +202,7 @@ namespace AlmeVio
             }
             else
             {
-                hexIp = filePath.Read("IP", RPC_INI_SEC_GEN);
+                hexIp = rpcSettings.Read("IP", RPC_INI_SEC_GEN);
             }
 
             string codecurl = "0";
@@ -248,7 +248,7 @@ namespace AlmeVio
             }
 
             string ssound = "0";
-            App.ResValue = filePath.Read("RemoteResolution", Base64Decode(App.MachineId));
+            App.ResValue = rpcSettings.Read("RemoteResolution", Base64Decode(App.MachineId));
 
             Log.WriteErrorLog("Resolution: " + App.ResValue.ToString());
 
@@ -271,7 +271,7 @@ namespace AlmeVio
                 string hostdesc = string.Empty;
                 hostdesc = App.HostDescription;
 
-                string remote_print = filePath.Read("remote_print", "WebLauncher");
+                string remote_print = rpcSettings.Read("remote_print", "WebLauncher");
                 if (string.IsNullOrEmpty(remote_print))
                     remote_print = "1";
 
@@ -280,9 +280,9 @@ namespace AlmeVio
                     hostdesc = Base64Encode(App.HostDescription);
                 }
 
-                string sProductVersion = filePath.Read("ProductVersion", RPC_INI_SEC_GEN);
+                string sProductVersion = rpcSettings.Read("ProductVersion", RPC_INI_SEC_GEN);
                 Log.WriteErrorLog("Reading ProductVersion Value from ini Value : " + sProductVersion);
-                string H265Supported = filePath.Read("H265Supported ", RPC_INI_SEC_GEN);
+                string H265Supported = rpcSettings.Read("H265Supported ", RPC_INI_SEC_GEN);
                 Log.WriteErrorLog("Reading H265 Value from ini Value : " + H265Supported);
                 if (String.IsNullOrWhiteSpace(H265Supported))
                 {
@@ -890,8 +890,8 @@ namespace AlmeVio
                 string username = null;
                 string password = null;
                 bool rmvalue_ok = false;
-                IniFile filePath = new IniFile("RPCSettings.ini");
-                if (filePath.Read("RMValue", HostDesc) == "0")
+                IniFile rpcSettings = new IniFile("RPCSettings.ini");
+                if (rpcSettings.Read("RMValue", HostDesc) == "0")
                 {
                     ZaldaRio.ReadWriteHostDetails.AddToHostDescriptionXML(HostDesc, "", "", "");
                 }
